@@ -710,7 +710,7 @@ namespace MstMcp.Model
             {
                 { "partId", partId },
                 { "parameters", values }
-            }, warnings);
+            }, warnings, null, null);
         }
 
         /// <summary>

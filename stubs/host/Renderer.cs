@@ -1,0 +1,112 @@
+/*
+ * Plain stand-in for the CAD host: a plain renderer for SAVE IMAGE. It draws the active model's
+ * elements, and the models attached to it, in the active view's orientation, fitted to a PNG with
+ * System.Drawing: edges in wireframe mode, filled faces (far ones first, shaded by how much they
+ * face the viewer) in smooth and every other mode.
+ */
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using Bentley.DgnPlatformNET;
+using Bentley.GeometryNET;
+
+namespace CadHost
+{
+    internal static class Scene
+    {
+        /// <summary>The model's element leaves, then those of each displayed attachment placed on it.</summary>
+        internal static List<ElementRecord> Placed(FileData file, ModelData model, int depth)
+        {
+            var result = new List<ElementRecord>();
+            foreach (ElementRecord rec in model.Elements) result.AddRange(Records.Leaves(rec, file));
+            if (depth <= 0) return result;
+            foreach (AttachmentData a in model.Attachments.Where(x => x.Displayed))
+            {
+                ModelData source = file.Models.Find(m => string.Equals(m.Name, a.ModelName, StringComparison.OrdinalIgnoreCase));
+                if (source == null || source == model) continue;
+                DTransform3d place = DTransform3d.FromTranslation(a.MasterOrigin) * DTransform3d.Scale(a.StoredScale)
+                    * DTransform3d.FromMatrixAndFixedPoint(a.Rotation, new DPoint3d()) * DTransform3d.FromTranslation(-a.RefOrigin.X, -a.RefOrigin.Y, -a.RefOrigin.Z);
+                foreach (ElementRecord leaf in Placed(file, source, depth - 1))
+                {
+                    ElementRecord copy = Serial.Clone(leaf);
+                    copy.Geometry.Transform(place);
+                    result.Add(copy);
+                }
+            }
+            return result;
+        }
+    }
+
+    internal static class Renderer
+    {
+        internal const int Width = 800, Height = 600;
+
+        private static readonly Color[] s_palette = { Color.Black, Color.Blue, Color.Green, Color.Red, Color.DarkOrange, Color.Purple, Color.Teal, Color.Brown };
+
+        internal static void SaveImage(DgnFile file, ViewData view, string path)
+        {
+            try
+            {
+                string dir = Path.GetDirectoryName(Path.GetFullPath(path));
+                if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
+                using (Bitmap image = Draw(file, view))
+                    image.Save(path, ImageFormat.Png);
+                Console.WriteLine("host: image saved " + path);
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("host: save image failed: " + ex.Message);
+            }
+        }
+
+        private static Bitmap Draw(DgnFile file, ViewData view)
+        {
+            var edges = new List<KeyValuePair<Color, DPoint3d[]>>();
+            var faces = new List<KeyValuePair<Color, DPoint3d[]>>();
+            DTransform3d toView = DTransform3d.FromMatrixAndFixedPoint(view.Rotation, new DPoint3d());
+            foreach (ElementRecord rec in Scene.Placed(file.Data, file.Data.Model(file.ActiveModel), 1))
+            {
+                var e = new List<DPoint3d[]>();
+                var f = new List<DPoint3d[]>();
+                rec.Geometry.Draw(e, f);
+                Color color = s_palette[rec.Color % s_palette.Length];
+                edges.AddRange(e.Select(p => new KeyValuePair<Color, DPoint3d[]>(color, p.Select(toView.Apply).ToArray())));
+                faces.AddRange(f.Select(p => new KeyValuePair<Color, DPoint3d[]>(color, p.Select(toView.Apply).ToArray())));
+            }
+
+            var bitmap = new Bitmap(Width, Height);
+            using (Graphics g = Graphics.FromImage(bitmap))
+            {
+                g.Clear(Color.White);
+                g.SmoothingMode = SmoothingMode.AntiAlias;
+                DRange3d r = Vec.Range(edges.SelectMany(x => x.Value));
+                if (r.Low.X > r.High.X) return bitmap;
+                double scale = 0.9 * Math.Min(Width / Math.Max(r.High.X - r.Low.X, 1e-9), Height / Math.Max(r.High.Y - r.Low.Y, 1e-9));
+                double cx = (r.Low.X + r.High.X) / 2, cy = (r.Low.Y + r.High.Y) / 2;
+                Func<DPoint3d, PointF> pixel = p => new PointF((float)(Width / 2 + (p.X - cx) * scale), (float)(Height / 2 - (p.Y - cy) * scale));
+
+                if (view.RenderMode != "wireframe")
+                {
+                    foreach (KeyValuePair<Color, DPoint3d[]> face in faces.Where(x => x.Value.Length >= 3).OrderBy(x => x.Value.Average(p => p.Z)))
+                    {
+                        DPoint3d[] p = face.Value;
+                        DVector3d n = Vec.Unit(Vec.Cross(Vec.Sub(p[1], p[0]), Vec.Sub(p[2], p[0])));
+                        double light = 0.35 + 0.65 * Math.Abs(n.Z);
+                        Color c = face.Key;
+                        int shade = (int)(60 + 180 * light);
+                        using (var brush = new SolidBrush(Color.FromArgb((c.R + shade) / 2, (c.G + shade) / 2, (c.B + shade) / 2)))
+                            g.FillPolygon(brush, p.Select(pixel).ToArray());
+                    }
+                }
+                foreach (KeyValuePair<Color, DPoint3d[]> edge in edges.Where(x => x.Value.Length >= 2))
+                    using (var pen = new Pen(edge.Key, 1))
+                        g.DrawLines(pen, edge.Value.Select(pixel).ToArray());
+            }
+            return bitmap;
+        }
+    }
+}
