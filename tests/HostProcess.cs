@@ -26,7 +26,8 @@ namespace MstMcp.Tests
 
         public HostProcess() : this(null) { }
 
-        internal HostProcess(string design)
+        /// <summary>A host on the design file (default test.dgn in a new folder) with extra environment settings.</summary>
+        internal HostProcess(string design, params string[] settings)
         {
             // The add-in's own token store, so that parallel hosts find one token already there.
             Token = TokenStore.LoadOrCreate();
@@ -46,6 +47,8 @@ namespace MstMcp.Tests
                 WorkingDirectory = Folder
             };
             start.EnvironmentVariables["MST_MCP_PORT"] = Port.ToString();
+            foreach (string setting in settings)
+                start.EnvironmentVariables[setting.Split('=')[0]] = setting.Substring(setting.IndexOf('=') + 1);
             m_process = Process.Start(start);
             m_process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (m_output) m_output.Add(e.Data); };
             m_process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (m_output) m_output.Add(e.Data); };
