@@ -63,6 +63,25 @@ namespace MstMcp.Tests
             return (string)((Dictionary<string, object>)((Dictionary<string, object>)response["error"])["data"])["code"];
         }
 
+        /// <summary>A fresh design from the default seed, as the active file.</summary>
+        public string NewDesign(string folder, string name)
+        {
+            string path = Path.Combine(folder, name + ".dgn");
+            Ok("file.new", new { path, confirm = true });
+            return path;
+        }
+
+        /// <summary>Creates one element (or solid, with kind) and returns its id.</summary>
+        public string Create(object parameters, string method = "element.create")
+        {
+            return FirstId(Ok(method, parameters));
+        }
+
+        public double[][] BBox(string elementId)
+        {
+            return Box(Ok("element.get", new { elementId })["bbox"]);
+        }
+
         public static string Json(object value) { return s_json.Serialize(value); }
 
         public static double[] Numbers(object value)
@@ -74,6 +93,12 @@ namespace MstMcp.Tests
         public static double[][] Box(object value)
         {
             return ((IEnumerable)value).Cast<object>().Select(Numbers).ToArray();
+        }
+
+        /// <summary>The box from its low and high corners, x0, y0, z0, x1, y1, z1.</summary>
+        public static double[][] BoxOf(params double[] v)
+        {
+            return new[] { new[] { v[0], v[1], v[2] }, new[] { v[3], v[4], v[5] } };
         }
 
         public static void AssertBox(double[][] expected, object actual, double tolerance = 1e-6)

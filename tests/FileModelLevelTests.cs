@@ -12,13 +12,7 @@ namespace MstMcp.Tests
         private readonly HostProcess m_host;
         public FileModelLevelTests(HostProcess host) { m_host = host; }
 
-        /// <summary>A fresh design from the default seed as the active file.</summary>
-        private string NewDesign(BridgeClient client, string name)
-        {
-            string path = Path.Combine(m_host.Folder, name + ".dgn");
-            client.Ok("file.new", new { path, confirm = true });
-            return path;
-        }
+        private string NewDesign(BridgeClient client, string name) { return client.NewDesign(m_host.Folder, name); }
 
         private static List<Dictionary<string, object>> Items(Dictionary<string, object> result, string key)
         {

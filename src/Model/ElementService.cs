@@ -355,7 +355,8 @@ namespace MstMcp.Model {
             if (ids.Count == 0) {
                 throw new McpException("E_INVALID_ARGUMENT", "elementIds is required");
             }
-            bool copy = JsonUtil.GetBool(p, "copy", false);
+            // op copy always copies; the copy flag makes a copy with any other op.
+            bool copy = op == "copy" || JsonUtil.GetBool(p, "copy", false);
 
             // Mirror takes a separate path through the interop API because BuildTransform does not
             // handle it.
@@ -401,8 +402,8 @@ namespace MstMcp.Model {
                                 created.Add(copied.ElementId.ToString());
                             }
                         } else {
-                            // With op copy and copy false, the matrix is null, so the id is
-                            // reported as updated without any change to the element.
+                            // Only set_props and copy build no matrix, and both are handled
+                            // above, so every op that gets here transforms the element.
                             if (matrix != null) {
                                 element.ApplyTransform(new TransformInfo(matrix.Value));
                                 element.ReplaceInModel(element);
