@@ -73,8 +73,10 @@ namespace MstMcp.Model
                 case "extrusion":
                     {
                         CurveVector profile = BuildProfile(p, closed: true);
-                        DVector3d v = JsonUtil.GetVector(p, "vector");
-                        var ext = new DgnExtrusionDetail(profile, v, capped);
+                        // The vector is a length in millimetres, so it is read like a point and
+                        // converted to UOR.
+                        DPoint3d tip = JsonUtil.GetPoint(p, "vector");
+                        var ext = new DgnExtrusionDetail(profile, new DVector3d(tip.X, tip.Y, tip.Z), capped);
                         el = DraftingElementSchema.ToElement(model, SolidPrimitive.CreateDgnExtrusion(ext), null);
                         break;
                     }
