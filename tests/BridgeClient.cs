@@ -101,6 +101,13 @@ namespace MstMcp.Tests
             return new[] { new[] { v[0], v[1], v[2] }, new[] { v[3], v[4], v[5] } };
         }
 
+        public static void AssertNumbers(double[] expected, object actual, double tolerance = 1e-6)
+        {
+            double[] numbers = Numbers(actual);
+            Assert.True(expected.Length == numbers.Length && expected.Zip(numbers, (e, a) => Math.Abs(e - a) <= tolerance).All(x => x),
+                "expected " + Json(expected) + " but got " + Json(numbers));
+        }
+
         public static void AssertBox(double[][] expected, object actual, double tolerance = 1e-6)
         {
             double[][] box = Box(actual);

@@ -39,10 +39,10 @@ namespace MstMcp.Tests
                 client.Ok("drawing.createNamedView", new { name = "Whole" });
                 client.Ok("drawing.createNamedView", new { name = "Area", center = new[] { 50, 25 }, width_mm = 200, height_mm = 100 });
                 Dictionary<string, object> info = client.Ok("drawing.info");
-                Assert.Equal(new double[] { 100, 50, 100 }, Numbers(Named(info, "namedViews", "name", "Whole")["deltaMm"]));
+                AssertNumbers(new double[] { 100, 50, 100 }, Named(info, "namedViews", "name", "Whole")["deltaMm"]);
                 Dictionary<string, object> area = Named(info, "namedViews", "name", "Area");
-                Assert.Equal(new double[] { -50, -25, 0 }, Numbers(area["originMm"]));
-                Assert.Equal(new double[] { 200, 100, 0 }, Numbers(area["deltaMm"]));
+                AssertNumbers(new double[] { -50, -25, 0 }, area["originMm"]);
+                AssertNumbers(new double[] { 200, 100, 0 }, area["deltaMm"]);
                 Assert.Equal("E_NAMED_VIEW_EXISTS", client.Error("drawing.createNamedView", new { name = "Whole" }));
             }
         }
@@ -59,7 +59,7 @@ namespace MstMcp.Tests
                 Assert.Equal(0.5, Convert.ToDouble(attachment["storedScale"]));
                 Assert.Equal(true, attachment["isClipped"]);
                 Assert.Equal(99, attachment["nestDepth"]);
-                Assert.Equal(new double[] { 60, 35, 0 }, Numbers(attachment["masterOriginMm"]));
+                AssertNumbers(new double[] { 60, 35, 0 }, attachment["masterOriginMm"]);
                 Assert.Equal("E_NAMED_VIEW_NOT_FOUND", client.Error("drawing.createModel", new { name = "Other", sourceModel = "Default", namedView = "Nope" }));
             }
         }
@@ -72,13 +72,13 @@ namespace MstMcp.Tests
                 client.Ok("drawing.createSheet", new { name = "S1" });
                 client.Ok("drawing.placeView", new { targetModel = "S1", sourceModel = "Default", standardView = "Front", scale = 2, origin = new[] { 400, 300 } });
                 Dictionary<string, object> placed = Named(client.Ok("drawing.info", new { model = "S1" }), "attachments", "sourceModel", "Default");
-                Assert.Equal(new double[] { 400, 300, 0 }, Numbers(placed["masterOriginMm"]));
+                AssertNumbers(new double[] { 400, 300, 0 }, placed["masterOriginMm"]);
                 Assert.Equal(2.0, Convert.ToDouble(placed["storedScale"]));
 
                 client.Ok("drawing.moveView", new { model = "S1", index = 0, origin = new[] { 100, 50 } });
                 Assert.Equal(true, client.Ok("drawing.moveView", new { model = "S1", name = "default", scale = 3 })["scaled"]);
                 Dictionary<string, object> moved = Named(client.Ok("drawing.info", new { model = "S1" }), "attachments", "sourceModel", "Default");
-                Assert.Equal(new double[] { 100, 50, 0 }, Numbers(moved["masterOriginMm"]));
+                AssertNumbers(new double[] { 100, 50, 0 }, moved["masterOriginMm"]);
                 Assert.Equal(3.0, Convert.ToDouble(moved["storedScale"]));
 
                 Assert.Equal("E_INVALID_ARGUMENT", client.Error("drawing.moveView", new { model = "S1", scale = 0 }));
@@ -113,8 +113,8 @@ namespace MstMcp.Tests
                 client.Ok("model.setActive", new { model = "S1" });
                 client.Ok("drawing.createNamedView", new { name = "OnSheet" });
                 Dictionary<string, object> view = Named(client.Ok("drawing.info"), "namedViews", "name", "OnSheet");
-                Assert.Equal(new double[] { 841, 594, 0 }, Numbers(view["deltaMm"]));
-                Assert.Equal(new double[] { 0, 0, 0 }, Numbers(view["originMm"]));
+                AssertNumbers(new double[] { 841, 594, 0 }, view["deltaMm"]);
+                AssertNumbers(new double[] { 0, 0, 0 }, view["originMm"]);
             }
         }
 

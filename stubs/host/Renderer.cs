@@ -65,6 +65,7 @@ namespace CadHost
 
         private static Bitmap Draw(DgnFile file, ViewData view)
         {
+            bool filled = view.RenderMode != "wireframe";
             var edges = new List<KeyValuePair<Color, DPoint3d[]>>();
             var faces = new List<KeyValuePair<Color, DPoint3d[]>>();
             DTransform3d toView = DTransform3d.FromMatrixAndFixedPoint(view.Rotation, new DPoint3d());
@@ -74,8 +75,9 @@ namespace CadHost
                 var f = new List<DPoint3d[]>();
                 rec.Geometry.Draw(e, f);
                 Color color = s_palette[rec.Color % s_palette.Length];
-                edges.AddRange(e.Select(p => new KeyValuePair<Color, DPoint3d[]>(color, p.Select(toView.Apply).ToArray())));
-                faces.AddRange(f.Select(p => new KeyValuePair<Color, DPoint3d[]>(color, p.Select(toView.Apply).ToArray())));
+                // Filled, an element with faces shows them alone, so its hidden edges stay hidden.
+                if (!filled || f.Count == 0) edges.AddRange(e.Select(p => new KeyValuePair<Color, DPoint3d[]>(color, p.Select(toView.Apply).ToArray())));
+                if (filled) faces.AddRange(f.Select(p => new KeyValuePair<Color, DPoint3d[]>(color, p.Select(toView.Apply).ToArray())));
             }
 
             var bitmap = new Bitmap(Width, Height);
@@ -83,24 +85,24 @@ namespace CadHost
             {
                 g.Clear(Color.White);
                 g.SmoothingMode = SmoothingMode.AntiAlias;
-                DRange3d r = Vec.Range(edges.SelectMany(x => x.Value));
+                DRange3d r = Vec.Range(edges.Concat(faces).SelectMany(x => x.Value));
                 if (r.Low.X > r.High.X) return bitmap;
                 double scale = 0.9 * Math.Min(Width / Math.Max(r.High.X - r.Low.X, 1e-9), Height / Math.Max(r.High.Y - r.Low.Y, 1e-9));
                 double cx = (r.Low.X + r.High.X) / 2, cy = (r.Low.Y + r.High.Y) / 2;
                 Func<DPoint3d, PointF> pixel = p => new PointF((float)(Width / 2 + (p.X - cx) * scale), (float)(Height / 2 - (p.Y - cy) * scale));
+                DVector3d light = Vec.Unit(new DVector3d(0.4, 0.6, 1));
 
-                if (view.RenderMode != "wireframe")
+                foreach (KeyValuePair<Color, DPoint3d[]> face in faces.Where(x => x.Value.Length >= 3).OrderBy(x => x.Value.Average(p => p.Z)))
                 {
-                    foreach (KeyValuePair<Color, DPoint3d[]> face in faces.Where(x => x.Value.Length >= 3).OrderBy(x => x.Value.Average(p => p.Z)))
-                    {
-                        DPoint3d[] p = face.Value;
-                        DVector3d n = Vec.Unit(Vec.Cross(Vec.Sub(p[1], p[0]), Vec.Sub(p[2], p[0])));
-                        double light = 0.35 + 0.65 * Math.Abs(n.Z);
-                        Color c = face.Key;
-                        int shade = (int)(60 + 180 * light);
-                        using (var brush = new SolidBrush(Color.FromArgb((c.R + shade) / 2, (c.G + shade) / 2, (c.B + shade) / 2)))
-                            g.FillPolygon(brush, p.Select(pixel).ToArray());
-                    }
+                    DPoint3d[] p = face.Value;
+                    DVector3d n = Vec.Unit(Vec.Cross(Vec.Sub(p[1], p[0]), Vec.Sub(p[2], p[0])));
+                    int shade = (int)(80 + 160 * Math.Abs(Vec.Dot(n, light)));
+                    Color c = face.Key;
+                    PointF[] polygon = p.Select(pixel).ToArray();
+                    using (var brush = new SolidBrush(Color.FromArgb((c.R + 3 * shade) / 4, (c.G + 3 * shade) / 4, (c.B + 3 * shade) / 4)))
+                        g.FillPolygon(brush, polygon);
+                    using (var pen = new Pen(Color.FromArgb(shade / 3, shade / 3, shade / 3), 1))
+                        g.DrawPolygon(pen, polygon);
                 }
                 foreach (KeyValuePair<Color, DPoint3d[]> edge in edges.Where(x => x.Value.Length >= 2))
                     using (var pen = new Pen(edge.Key, 1))
