@@ -15,8 +15,7 @@ namespace MstMcp.Tests
         /// <summary>A new design whose active model is the 2D model Sketch.</summary>
         private BridgeClient Sketch(string name)
         {
-            BridgeClient client = m_host.Connect();
-            client.NewDesign(m_host.Folder, name);
+            BridgeClient client = m_host.Design(name);
             client.Ok("model.create", new { name = "Sketch", is3d = false });
             client.Ok("model.setActive", new { model = "Sketch" });
             return client;

@@ -17,10 +17,9 @@ namespace MstMcp.Tests
         public DrawingTests(HostProcess host) { m_host = host; }
 
         /// <summary>A new design with a 100 x 50 x 100 box in its Default model.</summary>
-        private BridgeClient Design(string name)
+        private BridgeClient DesignWithBox(string name)
         {
-            BridgeClient client = m_host.Connect();
-            client.NewDesign(m_host.Folder, name);
+            BridgeClient client = m_host.Design(name);
             client.Create(new { kind = "box", base_origin = new[] { 0, 0, 0 }, top_origin = new[] { 0, 0, 100 }, base_x_mm = 100, base_y_mm = 50, top_x_mm = 100, top_y_mm = 50 }, "solid.create");
             return client;
         }
@@ -33,7 +32,7 @@ namespace MstMcp.Tests
         [Fact]
         public void NamedViewSavesTheActiveViewOrTheGivenArea()
         {
-            using (BridgeClient client = Design("named-view"))
+            using (BridgeClient client = DesignWithBox("named-view"))
             {
                 client.Ok("view.zoomExtents");
                 client.Ok("drawing.createNamedView", new { name = "Whole" });
@@ -50,7 +49,7 @@ namespace MstMcp.Tests
         [Fact]
         public void DrawingModelAttachesANamedViewAtItsScaleAndAnchor()
         {
-            using (BridgeClient client = Design("drawing-model"))
+            using (BridgeClient client = DesignWithBox("drawing-model"))
             {
                 client.Ok("drawing.createNamedView", new { name = "Area", center = new[] { 50, 25 }, width_mm = 200, height_mm = 100 });
                 Dictionary<string, object> created = client.Ok("drawing.createModel", new { name = "Plan", sourceModel = "Default", namedView = "Area", scale = 0.5, origin = new[] { 10, 10 } });
@@ -67,7 +66,7 @@ namespace MstMcp.Tests
         [Fact]
         public void PlaceViewAndMoveViewKeepOriginAndScale()
         {
-            using (BridgeClient client = Design("place-view"))
+            using (BridgeClient client = DesignWithBox("place-view"))
             {
                 client.Ok("drawing.createSheet", new { name = "S1" });
                 client.Ok("drawing.placeView", new { targetModel = "S1", sourceModel = "Default", standardView = "Front", scale = 2, origin = new[] { 400, 300 } });
@@ -90,7 +89,7 @@ namespace MstMcp.Tests
         [Fact]
         public void SheetsAreCreatedListedAndChangedFieldByField()
         {
-            using (BridgeClient client = Design("sheets"))
+            using (BridgeClient client = DesignWithBox("sheets"))
             {
                 client.Ok("drawing.createSheet", new { name = "S1", sheetNumber = 4, size = "A3", width_mm = 420, height_mm = 297, title = "Title" });
                 Assert.Equal(2, client.Ok("drawing.info", new { model = "S1" })["elementCount"]);
@@ -107,7 +106,7 @@ namespace MstMcp.Tests
         [Fact]
         public void ActivatingASheetFitsTheViewsToIt()
         {
-            using (BridgeClient client = Design("fit-sheet"))
+            using (BridgeClient client = DesignWithBox("fit-sheet"))
             {
                 client.Ok("drawing.createSheet", new { name = "S1" });
                 client.Ok("model.setActive", new { model = "S1" });
@@ -121,7 +120,7 @@ namespace MstMcp.Tests
         [Fact]
         public void ExportPdfWritesAPageOfTheSheetsSize()
         {
-            using (BridgeClient client = Design("pdf"))
+            using (BridgeClient client = DesignWithBox("pdf"))
             {
                 client.Ok("drawing.createSheet", new { name = "S1", title = "Ground floor" });
                 client.Ok("drawing.placeView", new { targetModel = "S1", sourceModel = "Default", standardView = "Top", origin = new[] { 100, 100 } });
@@ -142,7 +141,7 @@ namespace MstMcp.Tests
         [Fact]
         public void ExportPdfRefusesANormalModelAndAMissingPath()
         {
-            using (BridgeClient client = Design("pdf-errors"))
+            using (BridgeClient client = DesignWithBox("pdf-errors"))
             {
                 Assert.Equal("E_INVALID_ARGUMENT", client.Error("drawing.exportPdf", new { model = "Default", path = Path.Combine(m_host.Folder, "x.pdf") }));
                 client.Ok("drawing.createSheet", new { name = "S1" });
@@ -154,7 +153,7 @@ namespace MstMcp.Tests
         [Fact]
         public void FenceClearLeavesNoFence()
         {
-            using (BridgeClient client = Design("fence"))
+            using (BridgeClient client = DesignWithBox("fence"))
                 Assert.Equal(true, client.Ok("fence.clear")["cleared"]);
         }
     }

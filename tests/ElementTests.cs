@@ -13,13 +13,6 @@ namespace MstMcp.Tests
         private readonly HostProcess m_host;
         public ElementTests(HostProcess host) { m_host = host; }
 
-        private BridgeClient Design(string name)
-        {
-            BridgeClient client = m_host.Connect();
-            client.NewDesign(m_host.Folder, name);
-            return client;
-        }
-
         private static object Line(double x0, double y0, double x1, double y1)
         {
             return new { type = "line", start = new[] { x0, y0, 0 }, end = new[] { x1, y1, 0 } };
@@ -38,7 +31,7 @@ namespace MstMcp.Tests
         [Fact]
         public void CreateLineWithPropertiesReportsItsBox()
         {
-            using (BridgeClient client = Design("create-line"))
+            using (BridgeClient client = m_host.Design("create-line"))
             {
                 client.Ok("level.create", new { name = "Edges" });
                 Dictionary<string, object> reply = client.Result("element.create", new { type = "line", start = new[] { 0, 0, 0 }, end = new[] { 100, 0, 0 }, color = 3, weight = 2, level = "Edges", transparency = 0.5 });
@@ -55,7 +48,7 @@ namespace MstMcp.Tests
         [Fact]
         public void CreateCurvesReportTheirExactRanges()
         {
-            using (BridgeClient client = Design("create-curves"))
+            using (BridgeClient client = m_host.Design("create-curves"))
             {
                 string circle = client.Create(new { type = "circle", center = new[] { 5, 5, 0 }, radius_mm = 10, normal = new[] { 1, 0, 0 } });
                 AssertBox(BoxOf(5, -5, -10, 5, 15, 10), client.BBox(circle));
@@ -67,7 +60,7 @@ namespace MstMcp.Tests
         [Fact]
         public void CreateRectanglePolylineAndShape()
         {
-            using (BridgeClient client = Design("create-shapes"))
+            using (BridgeClient client = m_host.Design("create-shapes"))
             {
                 AssertBox(BoxOf(0, 0, 0, 10, 5, 0), client.BBox(client.Create(new { type = "rectangle", corner1 = new[] { 0, 0 }, corner2 = new[] { 10, 5 } })));
                 string polyline = client.Create(new { type = "polyline", points = new[] { new[] { 0, 0 }, new[] { 20, 0 }, new[] { 20, 30 } }, closed = true });
@@ -82,7 +75,7 @@ namespace MstMcp.Tests
         [Fact]
         public void CreateTextRangeFollowsHeightLengthAndRotation()
         {
-            using (BridgeClient client = Design("create-text"))
+            using (BridgeClient client = m_host.Design("create-text"))
             {
                 string flat = client.Create(new { type = "text", text = "ABCD", position = new[] { 10, 20, 0 }, height_mm = 10 });
                 Assert.Equal("Text", client.Ok("element.get", new { elementId = flat })["typeName"]);
@@ -95,7 +88,7 @@ namespace MstMcp.Tests
         [Fact]
         public void CreateRejectsBadInput()
         {
-            using (BridgeClient client = Design("create-errors"))
+            using (BridgeClient client = m_host.Design("create-errors"))
             {
                 Assert.Equal("E_INVALID_ARGUMENT", client.Error("element.create", new { type = "circle", center = new[] { 0, 0 }, radius_mm = 0 }));
                 Assert.Equal("E_INVALID_ARGUMENT", client.Error("element.create", new { type = "polyline", points = new[] { new[] { 0, 0 } } }));
@@ -109,7 +102,7 @@ namespace MstMcp.Tests
         [Fact]
         public void QueryFiltersByIdsTypesLevelAndBoxAndPages()
         {
-            using (BridgeClient client = Design("query"))
+            using (BridgeClient client = m_host.Design("query"))
             {
                 client.Ok("level.create", new { name = "Far" });
                 string near = client.Create(Line(0, 0, 10, 0));
@@ -134,7 +127,7 @@ namespace MstMcp.Tests
         [Fact]
         public void GetListsChildrenOfACellAndUnknownIdIsNotFound()
         {
-            using (BridgeClient client = Design("get"))
+            using (BridgeClient client = m_host.Design("get"))
             {
                 string a = client.Create(Line(0, 0, 10, 0));
                 string b = client.Create(Line(0, 0, 0, 20));
@@ -151,7 +144,7 @@ namespace MstMcp.Tests
         [Fact]
         public void MoveShiftsTheLine()
         {
-            using (BridgeClient client = Design("move"))
+            using (BridgeClient client = m_host.Design("move"))
             {
                 string line = client.Create(Line(0, 0, 100, 0));
                 Assert.Equal(new[] { line }, Ids(client.Ok("element.modify", new { op = "move", elementIds = new[] { line }, translation = new[] { 10, 5 } }), "updated"));
@@ -162,7 +155,7 @@ namespace MstMcp.Tests
         [Fact]
         public void RotateTurnsAboutCenterAndAxis()
         {
-            using (BridgeClient client = Design("rotate"))
+            using (BridgeClient client = m_host.Design("rotate"))
             {
                 string line = client.Create(Line(10, 0, 20, 0));
                 client.Ok("element.modify", new { op = "rotate", elementIds = new[] { line }, center = new[] { 10, 0, 0 }, angle_deg = 90 });
@@ -175,7 +168,7 @@ namespace MstMcp.Tests
         [Fact]
         public void ScaleUniformlyPerAxisAndAboutACenter()
         {
-            using (BridgeClient client = Design("scale"))
+            using (BridgeClient client = m_host.Design("scale"))
             {
                 string rect = client.Create(new { type = "rectangle", corner1 = new[] { 10, 10 }, corner2 = new[] { 20, 20 } });
                 client.Ok("element.modify", new { op = "scale", elementIds = new[] { rect }, scale = 2 });
@@ -188,7 +181,7 @@ namespace MstMcp.Tests
         [Fact]
         public void CopyOpAndCopyFlagMakeNewElements()
         {
-            using (BridgeClient client = Design("copy"))
+            using (BridgeClient client = m_host.Design("copy"))
             {
                 string line = client.Create(Line(0, 0, 10, 0));
                 string plain = FirstId(client.Ok("element.modify", new { op = "copy", elementIds = new[] { line } }));
@@ -203,7 +196,7 @@ namespace MstMcp.Tests
         [Fact]
         public void MirrorAboutXZeroFlipsX()
         {
-            using (BridgeClient client = Design("mirror"))
+            using (BridgeClient client = m_host.Design("mirror"))
             {
                 string line = client.Create(Line(10, 5, 110, 5));
                 client.Ok("element.modify", new { op = "mirror", elementIds = new[] { line }, mirrorPlane = new { origin = new[] { 0, 0, 0 }, normal = new[] { 1, 0, 0 } } });
@@ -217,7 +210,7 @@ namespace MstMcp.Tests
         [Fact]
         public void SetPropsChangesLevelAndUnknownIdsLandInErrors()
         {
-            using (BridgeClient client = Design("set-props"))
+            using (BridgeClient client = m_host.Design("set-props"))
             {
                 client.Ok("level.create", new { name = "Other" });
                 string line = client.Create(Line(0, 0, 1, 0));
@@ -232,7 +225,7 @@ namespace MstMcp.Tests
         [Fact]
         public void SetPropertiesAppliesToEveryId()
         {
-            using (BridgeClient client = Design("set-properties"))
+            using (BridgeClient client = m_host.Design("set-properties"))
             {
                 client.Ok("level.create", new { name = "Marked" });
                 string a = client.Create(Line(0, 0, 1, 0)), b = client.Create(Line(0, 1, 1, 1));
@@ -245,7 +238,7 @@ namespace MstMcp.Tests
         [Fact]
         public void DeleteNeedsConfirmHonoursDryRunAndReportsNotFound()
         {
-            using (BridgeClient client = Design("delete"))
+            using (BridgeClient client = m_host.Design("delete"))
             {
                 string line = client.Create(Line(0, 0, 1, 0));
                 Assert.Equal("E_PERMISSION_DENIED", client.Error("element.delete", new { elementIds = new[] { line } }));
@@ -262,7 +255,7 @@ namespace MstMcp.Tests
         [Fact]
         public void DeleteOfASolidGoesThroughTheSelection()
         {
-            using (BridgeClient client = Design("delete-solid"))
+            using (BridgeClient client = m_host.Design("delete-solid"))
             {
                 string box = client.Create(new { kind = "box", base_origin = new[] { 0, 0, 0 }, top_origin = new[] { 0, 0, 10 }, base_x_mm = 10, base_y_mm = 10, top_x_mm = 10, top_y_mm = 10 }, "solid.create");
                 Assert.Equal(new[] { box }, Ids(client.Ok("element.delete", new { elementIds = new[] { box }, confirm = true }), "deleted"));
@@ -274,7 +267,7 @@ namespace MstMcp.Tests
         [Fact]
         public void ModelTransformMovesEveryElementOfTheNamedModel()
         {
-            using (BridgeClient client = Design("model-transform"))
+            using (BridgeClient client = m_host.Design("model-transform"))
             {
                 client.Ok("model.create", new { name = "Other", is3d = true });
                 client.Ok("model.setActive", new { model = "Other" });
@@ -296,7 +289,7 @@ namespace MstMcp.Tests
         [Fact]
         public void ArrayCopyLaysOutAGridWithinTheCellLimit()
         {
-            using (BridgeClient client = Design("array"))
+            using (BridgeClient client = m_host.Design("array"))
             {
                 string line = client.Create(Line(0, 0, 10, 0));
                 Dictionary<string, object> result = client.Ok("model.arrayCopy", new { elementIds = new[] { line }, rows = 2, columns = 3, row_spacing_mm = 100, column_spacing_mm = 50 });
@@ -310,7 +303,7 @@ namespace MstMcp.Tests
         [Fact]
         public void SelectionSetReplacesOrAddsAndReportsNotFound()
         {
-            using (BridgeClient client = Design("selection"))
+            using (BridgeClient client = m_host.Design("selection"))
             {
                 string a = client.Create(Line(0, 0, 1, 0)), b = client.Create(Line(0, 1, 1, 1));
                 Dictionary<string, object> set = client.Ok("selection.set", new { elementIds = new[] { a, "77777" } });
@@ -325,7 +318,7 @@ namespace MstMcp.Tests
         [Fact]
         public void VerifyElementMatchesAndListsMismatches()
         {
-            using (BridgeClient client = Design("verify-element"))
+            using (BridgeClient client = m_host.Design("verify-element"))
             {
                 string line = client.Create(Line(0, 0, 100, 0));
                 Dictionary<string, object> good = client.Ok("verify.element", new { elementId = line, expect = new { type = "line string", level = "Default", bbox = BoxOf(0, 0, 0, 100.005, 0, 0) } });
@@ -341,7 +334,7 @@ namespace MstMcp.Tests
         [Fact]
         public void VerifyCompareReportsSizesAndCenterOffset()
         {
-            using (BridgeClient client = Design("verify-compare"))
+            using (BridgeClient client = m_host.Design("verify-compare"))
             {
                 string a = client.Create(Line(0, 0, 10, 0)), b = client.Create(Line(5, 5, 15, 5));
                 Dictionary<string, object> result = client.Ok("verify.compare", new { elementIds = new[] { a, b } });
@@ -356,7 +349,7 @@ namespace MstMcp.Tests
         [Fact]
         public void VerifyStateAndHealthReportTheSession()
         {
-            using (BridgeClient client = Design("verify-state"))
+            using (BridgeClient client = m_host.Design("verify-state"))
             {
                 client.Create(Line(0, 0, 1, 0));
                 Dictionary<string, object> state = client.Ok("verify.state");
@@ -372,7 +365,7 @@ namespace MstMcp.Tests
         [Fact]
         public void StatsCountByTypeAndLevelWithTheUnionRange()
         {
-            using (BridgeClient client = Design("stats"))
+            using (BridgeClient client = m_host.Design("stats"))
             {
                 Assert.Null(client.Ok("stats.model")["range_mm"]);
                 client.Ok("level.create", new { name = "Rings" });
@@ -389,7 +382,7 @@ namespace MstMcp.Tests
         [Fact]
         public void BatchRunsInOrderRefusesNestingAndStopsOnError()
         {
-            using (BridgeClient client = Design("batch"))
+            using (BridgeClient client = m_host.Design("batch"))
             {
                 var calls = new object[]
                 {

@@ -105,6 +105,14 @@ namespace MstMcp.Tests
             return client;
         }
 
+        /// <summary>A connected client whose active file is a fresh design of that name.</summary>
+        public BridgeClient Design(string name)
+        {
+            BridgeClient client = Connect();
+            client.NewDesign(Folder, name);
+            return client;
+        }
+
         public void Dispose()
         {
             try
@@ -116,6 +124,7 @@ namespace MstMcp.Tests
             {
             }
             m_process.Dispose();
+            try { Directory.Delete(Folder, true); } catch (IOException) { }
         }
     }
 }

@@ -17,13 +17,6 @@ namespace MstMcp.Tests
         private readonly HostProcess m_host;
         public PartAssemblyTests(HostProcess host) { m_host = host; }
 
-        private BridgeClient Design(string name)
-        {
-            BridgeClient client = m_host.Connect();
-            client.NewDesign(m_host.Folder, name);
-            return client;
-        }
-
         private static string Line(BridgeClient client, double x1, double y1)
         {
             return client.Create(new { type = "line", start = new[] { 0, 0, 0 }, end = new[] { x1, y1, 0 } });
@@ -52,7 +45,7 @@ namespace MstMcp.Tests
         [Fact]
         public void CellPartPlacesCopiesThroughScaleRotationAndOrigin()
         {
-            using (BridgeClient client = Design("cell-part"))
+            using (BridgeClient client = m_host.Design("cell-part"))
             {
                 string partId = (string)client.Ok("part.define", new { name = "Corner", source = new { elementIds = new[] { Line(client, 10, 0), Line(client, 0, 20) } } })["partId"];
                 Dictionary<string, object> info = client.Ok("part.info", new { partId });
@@ -69,7 +62,7 @@ namespace MstMcp.Tests
         [Fact]
         public void CellPartWithoutSourceIdsTakesTheWholeModel()
         {
-            using (BridgeClient client = Design("cell-all"))
+            using (BridgeClient client = m_host.Design("cell-all"))
             {
                 Line(client, 10, 0);
                 client.Create(new { type = "circle", center = new[] { 0, 0 }, radius_mm = 5 });
@@ -82,7 +75,7 @@ namespace MstMcp.Tests
         [Fact]
         public void ParametricPartHoldsItsDefinitionsSetsAndCellModel()
         {
-            using (BridgeClient client = Design("parametric-define"))
+            using (BridgeClient client = m_host.Design("parametric-define"))
             {
                 string partId = DefineDoor(client, "Door");
                 Dictionary<string, object> info = client.Ok("part.info", new { partId });
@@ -101,7 +94,7 @@ namespace MstMcp.Tests
         [Fact]
         public void ParametricInstancesFollowTheirSetAndTheRecipe()
         {
-            using (BridgeClient client = Design("parametric-place"))
+            using (BridgeClient client = m_host.Design("parametric-place"))
             {
                 string partId = DefineDoor(client, "Door");
                 Dictionary<string, object> plain = client.Ok("part.instantiate", new { partId, origin = new[] { 1000, 0, 0 } });
@@ -122,7 +115,7 @@ namespace MstMcp.Tests
         [Fact]
         public void SetParamsRescalesInstancesOfThatSet()
         {
-            using (BridgeClient client = Design("parametric-params"))
+            using (BridgeClient client = m_host.Design("parametric-params"))
             {
                 string partId = DefineDoor(client, "Door");
                 string plain = (string)client.Ok("part.instantiate", new { partId, origin = new[] { 0, 0, 0 } })["instanceId"];
@@ -137,7 +130,7 @@ namespace MstMcp.Tests
         [Fact]
         public void CellPartParamsAreMetadataWithAWarning()
         {
-            using (BridgeClient client = Design("cell-params"))
+            using (BridgeClient client = m_host.Design("cell-params"))
             {
                 string partId = (string)client.Ok("part.define", new { name = "Tag", source = new { elementIds = new[] { Line(client, 1, 0) } } })["partId"];
                 Dictionary<string, object> reply = client.Result("part.setParams", new { partId, parameters = new { Size = 3 } });
@@ -149,7 +142,7 @@ namespace MstMcp.Tests
         [Fact]
         public void DeleteNeedsConfirmAndRemovesInstancesAndDefinition()
         {
-            using (BridgeClient client = Design("part-delete"))
+            using (BridgeClient client = m_host.Design("part-delete"))
             {
                 string partId = DefineDoor(client, "Door");
                 string placed = (string)client.Ok("part.instantiate", new { partId, origin = new[] { 0, 0, 0 } })["instanceId"];
@@ -164,7 +157,7 @@ namespace MstMcp.Tests
         [Fact]
         public void CleanupRemovesDefinitionsWithoutInstances()
         {
-            using (BridgeClient client = Design("part-cleanup"))
+            using (BridgeClient client = m_host.Design("part-cleanup"))
             {
                 string unused = DefineDoor(client, "Unused");
                 string used = DefineDoor(client, "Used");
@@ -179,7 +172,7 @@ namespace MstMcp.Tests
         [Fact]
         public void AssemblyPlacesMovesAndTransformsItsParts()
         {
-            using (BridgeClient client = Design("assembly"))
+            using (BridgeClient client = m_host.Design("assembly"))
             {
                 string partId = (string)client.Ok("part.define", new { name = "Corner", source = new { elementIds = new[] { Line(client, 10, 0), Line(client, 0, 20) } } })["partId"];
                 string assemblyId = (string)client.Ok("assembly.create", new { name = "Frame" })["assemblyId"];
@@ -204,7 +197,7 @@ namespace MstMcp.Tests
         [Fact]
         public void ExplodeKeepsMembersAndDeleteRemovesThem()
         {
-            using (BridgeClient client = Design("assembly-end"))
+            using (BridgeClient client = m_host.Design("assembly-end"))
             {
                 string partId = (string)client.Ok("part.define", new { name = "Stick", source = new { elementIds = new[] { Line(client, 10, 0) } } })["partId"];
                 string first = (string)client.Ok("assembly.create", new { name = "A" })["assemblyId"];
@@ -227,7 +220,7 @@ namespace MstMcp.Tests
         {
             string design;
             string partId, assemblyId;
-            using (BridgeClient client = Design("registries"))
+            using (BridgeClient client = m_host.Design("registries"))
             {
                 design = (string)client.Ok("session.info")["file"];
                 partId = (string)client.Ok("part.define", new { name = "Kept", source = new { elementIds = new[] { Line(client, 10, 0) } } })["partId"];

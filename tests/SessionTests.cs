@@ -79,6 +79,17 @@ namespace MstMcp.Tests
         }
 
         [Fact]
+        public void ExitUnloadsTheAddinAndClosesTheBridge()
+        {
+            using (var host = new HostProcess(null))
+            {
+                host.Keyin("EXIT");
+                host.WaitForOutput("host: add-in unloaded");
+                Assert.False(host.CanConnect());
+            }
+        }
+
+        [Fact]
         public void WrongTokenIsRefusedAndClosesTheConnection()
         {
             using (var client = m_host.Connect(false))

@@ -14,13 +14,6 @@ namespace MstMcp.Tests
         private readonly HostProcess m_host;
         public SolidTests(HostProcess host) { m_host = host; }
 
-        private BridgeClient Design(string name)
-        {
-            BridgeClient client = m_host.Connect();
-            client.NewDesign(m_host.Folder, name);
-            return client;
-        }
-
         private static object Box(double x, double y, double z, double dx, double dy, double dz, string level = null)
         {
             return new { kind = "box", base_origin = new[] { x, y, z }, top_origin = new[] { x, y, z + dz }, base_x_mm = dx, base_y_mm = dy, top_x_mm = dx, top_y_mm = dy, level };
@@ -37,7 +30,7 @@ namespace MstMcp.Tests
         [Fact]
         public void BoxReportsItsExtent()
         {
-            using (BridgeClient client = Design("box"))
+            using (BridgeClient client = m_host.Design("box"))
             {
                 client.Ok("level.create", new { name = "Solids" });
                 AssertBox(BoxOf(0, 0, 0, 100, 50, 100), Solid(client, Box(0, 0, 0, 100, 50, 100, "Solids")));
@@ -49,7 +42,7 @@ namespace MstMcp.Tests
         [Fact]
         public void CylinderAndConeReportTheirExtent()
         {
-            using (BridgeClient client = Design("cylinder"))
+            using (BridgeClient client = m_host.Design("cylinder"))
             {
                 AssertBox(BoxOf(-10, -10, 0, 10, 10, 30), Solid(client, new { kind = "cylinder", bottom_center = new[] { 0, 0, 0 }, top_center = new[] { 0, 0, 30 }, radius_mm = 10 }));
                 AssertBox(BoxOf(-10, -10, 0, 10, 10, 30), Solid(client, new { kind = "cone", bottom_center = new[] { 0, 0, 0 }, top_center = new[] { 0, 0, 30 }, bottom_radius_mm = 10, top_radius_mm = 4 }));
@@ -61,7 +54,7 @@ namespace MstMcp.Tests
         [Fact]
         public void SphereReportsItsExtent()
         {
-            using (BridgeClient client = Design("sphere"))
+            using (BridgeClient client = m_host.Design("sphere"))
             {
                 AssertBox(BoxOf(-9, -8, -7, 11, 12, 13), Solid(client, new { kind = "sphere", center = new[] { 1, 2, 3 }, radius_mm = 10 }));
                 Assert.Equal("E_INVALID_ARGUMENT", client.Error("solid.create", new { kind = "sphere", center = new[] { 0, 0, 0 }, radius_mm = -1 }));
@@ -71,7 +64,7 @@ namespace MstMcp.Tests
         [Fact]
         public void TorusReportsItsExtentForFullAndPartSweeps()
         {
-            using (BridgeClient client = Design("torus"))
+            using (BridgeClient client = m_host.Design("torus"))
             {
                 AssertBox(BoxOf(-25, -25, -5, 25, 25, 5), Solid(client, new { kind = "torus", center = new[] { 0, 0, 0 }, major_radius_mm = 20, minor_radius_mm = 5 }));
                 AssertBox(BoxOf(0, 0, -5, 25, 25, 5), Solid(client, new { kind = "torus", center = new[] { 0, 0, 0 }, major_radius_mm = 20, minor_radius_mm = 5, sweep_angle_deg = 90 }));
@@ -82,7 +75,7 @@ namespace MstMcp.Tests
         [Fact]
         public void ExtrusionRunsAlongItsVectorInMillimetres()
         {
-            using (BridgeClient client = Design("extrusion"))
+            using (BridgeClient client = m_host.Design("extrusion"))
             {
                 AssertBox(BoxOf(0, 0, 0, 10, 20, 100), Solid(client, new { kind = "extrusion", profile = new { points = new[] { new[] { 0, 0 }, new[] { 10, 0 }, new[] { 10, 20 }, new[] { 0, 20 } } }, vector = new[] { 0, 0, 100 } }));
                 Assert.Equal("E_INVALID_ARGUMENT", client.Error("solid.create", new { kind = "extrusion", profile = new { points = new[] { new[] { 0, 0 } } }, vector = new[] { 0, 0, 1 } }));
@@ -93,7 +86,7 @@ namespace MstMcp.Tests
         [Fact]
         public void RevolutionSweepsItsProfileAboutTheAxis()
         {
-            using (BridgeClient client = Design("revolution"))
+            using (BridgeClient client = m_host.Design("revolution"))
             {
                 var profile = new { points = new[] { new[] { 10, 0, 0 }, new[] { 20, 0, 0 }, new[] { 20, 0, 10 }, new[] { 10, 0, 10 } } };
                 AssertBox(BoxOf(-20, 0, 0, 20, 20, 10), Solid(client, new { kind = "revolution", profile, axis_origin = new[] { 0, 0, 0 }, axis_direction = new[] { 0, 0, 1 }, sweep_angle_deg = 180 }));
@@ -104,7 +97,7 @@ namespace MstMcp.Tests
         [Fact]
         public void MeshTakesItsVerticesAndRefusesBadIndices()
         {
-            using (BridgeClient client = Design("mesh"))
+            using (BridgeClient client = m_host.Design("mesh"))
             {
                 var vertices = new[] { new[] { 0, 0, 0 }, new[] { 10, 0, 0 }, new[] { 0, 10, 0 }, new[] { 0, 0, 10 } };
                 double[][] box = Solid(client, new { kind = "mesh", vertices, faces = new[] { new[] { 0, 1, 2 }, new[] { 0, 1, 3 }, new[] { 0, 2, 3 }, new[] { 1, 2, 3 } } });
@@ -118,7 +111,7 @@ namespace MstMcp.Tests
         [Fact]
         public void QueryReportsKindBoxAndTopologyVersion()
         {
-            using (BridgeClient client = Design("solid-query"))
+            using (BridgeClient client = m_host.Design("solid-query"))
             {
                 string box = client.Create(Box(0, 0, 0, 10, 10, 10), "solid.create");
                 string mesh = client.Create(new { kind = "mesh", vertices = new[] { new[] { 0, 0, 0 }, new[] { 1, 0, 0 }, new[] { 0, 1, 0 } }, faces = new[] { new[] { 0, 1, 2 } } }, "solid.create");
@@ -134,7 +127,7 @@ namespace MstMcp.Tests
         [Fact]
         public void ModifyMovesTheSolidAndRefusesSetPrimitive()
         {
-            using (BridgeClient client = Design("solid-modify"))
+            using (BridgeClient client = m_host.Design("solid-modify"))
             {
                 string box = client.Create(Box(0, 0, 0, 10, 10, 10), "solid.create");
                 client.Ok("solid.modify", new { op = "rotate", elementIds = new[] { box }, center = new[] { 0, 0, 0 }, angle_deg = 90 });
@@ -146,7 +139,7 @@ namespace MstMcp.Tests
         [Fact]
         public void SubtractReplacesTheTargetByPiecesOnItsLevel()
         {
-            using (BridgeClient client = Design("subtract"))
+            using (BridgeClient client = m_host.Design("subtract"))
             {
                 client.Ok("level.create", new { name = "Cut" });
                 string target = client.Create(Box(0, 0, 0, 100, 50, 100, "Cut"), "solid.create");
@@ -169,7 +162,7 @@ namespace MstMcp.Tests
         [Fact]
         public void SubtractRefusesNonSolidsAndTooManyPieces()
         {
-            using (BridgeClient client = Design("subtract-errors"))
+            using (BridgeClient client = m_host.Design("subtract-errors"))
             {
                 string target = client.Create(Box(0, 0, 0, 100, 100, 100), "solid.create");
                 string line = client.Create(new { type = "line", start = new[] { 0, 0 }, end = new[] { 1, 1 } });
@@ -190,14 +183,14 @@ namespace MstMcp.Tests
         [Fact]
         public void SelftestRunWritesAReportWithEveryCaseOk()
         {
-            using (BridgeClient client = Design("selftest"))
+            using (BridgeClient client = m_host.Design("selftest"))
                 AssertReport((string)client.Ok("selftest.run")["reportPath"]);
         }
 
         [Fact]
         public void SelftestKeyinShowsItsReportPath()
         {
-            using (BridgeClient client = Design("selftest-keyin")) { }
+            using (BridgeClient client = m_host.Design("selftest-keyin")) { }
             m_host.Keyin("MST_MCP SELFTEST");
             string dialog = m_host.WaitForOutput("Selftest finished");
             AssertReport(dialog.Substring(dialog.IndexOf('/')).Trim());

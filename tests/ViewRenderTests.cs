@@ -12,13 +12,6 @@ namespace MstMcp.Tests
         private readonly HostProcess m_host;
         public ViewRenderTests(HostProcess host) { m_host = host; }
 
-        private BridgeClient Design(string name)
-        {
-            BridgeClient client = m_host.Connect();
-            client.NewDesign(m_host.Folder, name);
-            return client;
-        }
-
         private static void Box(BridgeClient client)
         {
             client.Create(new { kind = "box", base_origin = new[] { 0, 0, 0 }, top_origin = new[] { 0, 0, 30 }, base_x_mm = 100, base_y_mm = 50, top_x_mm = 100, top_y_mm = 50 }, "solid.create");
@@ -38,7 +31,7 @@ namespace MstMcp.Tests
         [Fact]
         public void ZoomExtentsFitsTheActiveModel()
         {
-            using (BridgeClient client = Design("zoom"))
+            using (BridgeClient client = m_host.Design("zoom"))
             {
                 client.Create(new { type = "rectangle", corner1 = new[] { 10, 20 }, corner2 = new[] { 110, 70 } });
                 Dictionary<string, object> view = client.Ok("view.zoomExtents");
@@ -50,7 +43,7 @@ namespace MstMcp.Tests
         [Fact]
         public void SetStandardTurnsTheViewToThatSide()
         {
-            using (BridgeClient client = Design("standard"))
+            using (BridgeClient client = m_host.Design("standard"))
             {
                 Box(client);
                 Dictionary<string, object> front = client.Ok("view.setStandard", new { view = "front" });
@@ -65,7 +58,7 @@ namespace MstMcp.Tests
         [Fact]
         public void ScreenshotIsAPngOfTheStatedSizeWithDrawnPixels()
         {
-            using (BridgeClient client = Design("screenshot"))
+            using (BridgeClient client = m_host.Design("screenshot"))
             {
                 Box(client);
                 string path = Path.Combine(m_host.Folder, "shots", "box.png");
@@ -86,7 +79,7 @@ namespace MstMcp.Tests
         [Fact]
         public void RenderViewFillsFacesInSmoothModeAndEdgesInWireframe()
         {
-            using (BridgeClient client = Design("render"))
+            using (BridgeClient client = m_host.Design("render"))
             {
                 Box(client);
                 client.Ok("view.setStandard", new { view = "Iso" });

@@ -334,9 +334,10 @@ namespace Bentley.DgnPlatformNET
 
         public string Name { get { return Data.Name; } }
         public LevelId LevelId { get { return new LevelId { Value = Data.Id }; } }
-        public bool Display { get { return Data.Display; } }
-        public bool Frozen { get { return Data.Frozen; } }
-        public bool ReadOnly { get { return Data.ReadOnly; } }
+        // The stand-in has no way to hide, freeze or lock a level.
+        public bool Display { get { return true; } }
+        public bool Frozen { get { return false; } }
+        public bool ReadOnly { get { return false; } }
         public uint ByLevelWeight { get { return Data.Weight; } set { Change(); Data.Weight = value; } }
         public LevelDefinitionColor GetByLevelColor() { return new LevelDefinitionColor(Data.Color, m_file); }
         public void SetByLevelColor(LevelDefinitionColor color) { Change(); Data.Color = color.Color; }

@@ -41,7 +41,6 @@ namespace CadHost
         internal int Id;
         internal string Name;
         internal uint Color, Weight;
-        internal bool Display = true, Frozen, ReadOnly;
     }
 
     /// <summary>A view: Origin is the world point at its lower-left back corner, Delta its size in view axes.</summary>
