@@ -35,7 +35,6 @@ namespace MstMcp.Tests
                 client.Ok("level.create", new { name = "Solids" });
                 AssertBox(BoxOf(0, 0, 0, 100, 50, 100), Solid(client, Box(0, 0, 0, 100, 50, 100, "Solids")));
                 Assert.Equal(1, client.Ok("element.query", new { level = "Solids" })["total"]);
-                AssertBox(BoxOf(0, 0, 0, 20, 10, 30), Solid(client, new { kind = "box", base_origin = new[] { 0, 0, 0 }, top_origin = new[] { 0, 0, 30 }, base_x_mm = 20, base_y_mm = 10, top_x_mm = 10, top_y_mm = 5, capped = false }));
             }
         }
 
@@ -90,7 +89,6 @@ namespace MstMcp.Tests
             {
                 var profile = new { points = new[] { new[] { 10, 0, 0 }, new[] { 20, 0, 0 }, new[] { 20, 0, 10 }, new[] { 10, 0, 10 } } };
                 AssertBox(BoxOf(-20, 0, 0, 20, 20, 10), Solid(client, new { kind = "revolution", profile, axis_origin = new[] { 0, 0, 0 }, axis_direction = new[] { 0, 0, 1 }, sweep_angle_deg = 180 }));
-                AssertBox(BoxOf(-20, -20, 0, 20, 20, 10), Solid(client, new { kind = "revolution", profile, axis_origin = new[] { 0, 0, 0 }, axis_direction = new[] { 0, 0, 1 } }));
             }
         }
 

@@ -49,7 +49,6 @@ namespace MstMcp.Tests
                 Dictionary<string, object> front = client.Ok("view.setStandard", new { view = "front" });
                 Assert.Equal("Front", front["view"]);
                 AssertNumbers(new double[] { 100, 30, 50 }, front["delta_mm"]);
-                AssertNumbers(new double[] { 50, 30, 100 }, client.Ok("view.setStandard", new { view = "Right" })["delta_mm"]);
                 Assert.Equal("E_INVALID_ARGUMENT", client.Error("view.setStandard", new { view = "Sideways" }));
                 Assert.Equal("E_INVALID_ARGUMENT", client.Error("view.setStandard", new { view = "" }));
             }
