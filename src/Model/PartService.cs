@@ -2111,7 +2111,7 @@ namespace MstMcp.Model
         /// empty and is skipped. When every range is empty, or there are no elements, a zero range
         /// at the origin is returned, so callers never see the MaxValue and MinValue seeds.
         /// </summary>
-        private static DRange3d UnionRange(List<Element> elements)
+        internal static DRange3d UnionRange(List<Element> elements)
         {
             double minX = double.MaxValue;
             double minY = double.MaxValue;
