@@ -102,9 +102,6 @@ namespace MstMcp.Model
             if (application == null || !application.HasActiveDesignFile)
                 throw new McpException("E_NOT_CONNECTED", "no active design file");
 
-            // An identity rotation means every view is set to look straight down the Z axis,
-            // whatever rotation it had before.
-            Bentley.Interop.MicroStationDGN.Matrix3d rotation = application.Matrix3dIdentity();
             // The origin is the lower-left corner of the rectangle. For example, center (100, 50)
             // with width 200 and height 100 gives origin (0, 0) mm and delta (200, 100) mm, both
             // then converted to master units.
@@ -119,22 +116,8 @@ namespace MstMcp.Model
             delta.Y = MmToMaster(heightMm, perMeter, perMaster);
             delta.Z = 0.0;
 
-            // Exceptions from any one view, for instance one that is not open, are swallowed, so
-            // the remaining views are still updated.
-            for (int number = 1; number <= 8; number++)
-            {
-                try
-                {
-                    Bentley.Interop.MicroStationDGN.View view = application.ActiveDesignFile.Views[number];
-                    if (view == null)
-                        continue;
-                    view.SetArea(ref origin, ref delta, ref rotation, 0);
-                    view.Redraw();
-                }
-                catch
-                {
-                }
-            }
+            // Every view is set to look straight down the Z axis, whatever rotation it had before.
+            ViewService.SetViewArea(application, origin, delta);
         }
 
         /// <summary>

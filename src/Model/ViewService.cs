@@ -1,6 +1,6 @@
 /*
  * Sets and reads the views of the active design file. FitSheet sets views 1 to 8 to a sheet's
- * rectangle through the interop View.SetArea, the same calls as DrawingService.SetActiveViewArea.
+ * rectangle through the interop View.SetArea; SetViewArea also serves DrawingService's named views.
  * ZoomExtents and SetStandard run the host's view key-ins and then read the active viewport back,
  * with its origin and delta converted from UOR to millimetres.
  */
@@ -23,11 +23,21 @@ namespace MstMcp.Model
             Bentley.Interop.MicroStationDGN.Application application = Bentley.MstnPlatformNET.InteropServices.Utilities.ComApp;
             if (application == null || !application.HasActiveDesignFile)
                 return;
-            Bentley.Interop.MicroStationDGN.Matrix3d rotation = application.Matrix3dIdentity();
-            Bentley.Interop.MicroStationDGN.Point3d origin = new Bentley.Interop.MicroStationDGN.Point3d();
             Bentley.Interop.MicroStationDGN.Point3d delta = new Bentley.Interop.MicroStationDGN.Point3d();
             delta.X = widthMaster;
             delta.Y = heightMaster;
+            SetViewArea(application, new Bentley.Interop.MicroStationDGN.Point3d(), delta);
+        }
+
+        /// <summary>
+        /// Sets views 1 to 8 of the active design file to the box at origin with extent delta, in
+        /// master units, with the identity rotation. Exceptions from any one view, for instance
+        /// one that is not open, are swallowed, so the remaining views are still updated.
+        /// </summary>
+        internal static void SetViewArea(Bentley.Interop.MicroStationDGN.Application application,
+            Bentley.Interop.MicroStationDGN.Point3d origin, Bentley.Interop.MicroStationDGN.Point3d delta)
+        {
+            Bentley.Interop.MicroStationDGN.Matrix3d rotation = application.Matrix3dIdentity();
             for (int number = 1; number <= 8; number++)
             {
                 try
