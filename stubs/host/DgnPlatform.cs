@@ -101,7 +101,7 @@ namespace Bentley.DgnPlatformNET
         internal DgnModel Model(int id) { return Data.Model(id) == null ? null : new DgnModel(this, id); }
         internal DgnModel ModelByName(string name)
         {
-            ModelData m = Data.Models.Find(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
+            ModelData m = Data.Model(name);
             return m == null ? null : new DgnModel(this, m.Id);
         }
 

@@ -219,7 +219,7 @@ namespace Bentley.MstnPlatformNET.Print
             {
                 DgnPlatformNET.DgnFile file = Session.Instance.ActiveFile;
                 if (file == null || !string.Equals(Path.GetFullPath(file.Path), Path.GetFullPath(FileName), StringComparison.Ordinal)) return null;
-                return file.Data.Models.Find(m => string.Equals(m.Name, MasterModelName, StringComparison.OrdinalIgnoreCase));
+                return file.Data.Model(MasterModelName);
             }
         }
 

@@ -26,7 +26,7 @@ namespace CadHost
             if (depth <= 0) return result;
             foreach (AttachmentData a in model.Attachments.Where(x => x.Displayed))
             {
-                ModelData source = file.Models.Find(m => string.Equals(m.Name, a.ModelName, StringComparison.OrdinalIgnoreCase));
+                ModelData source = file.Model(a.ModelName);
                 if (source == null || source == model) continue;
                 DTransform3d place = DTransform3d.FromTranslation(a.MasterOrigin) * DTransform3d.Scale(a.StoredScale)
                     * DTransform3d.FromMatrixAndFixedPoint(a.Rotation, new DPoint3d()) * DTransform3d.FromTranslation(-a.RefOrigin.X, -a.RefOrigin.Y, -a.RefOrigin.Z);

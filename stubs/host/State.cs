@@ -175,6 +175,7 @@ namespace CadHost
         }
 
         internal ModelData Model(int id) { return Models.Find(m => m.Id == id); }
+        internal ModelData Model(string name) { return Models.Find(m => string.Equals(m.Name, name, StringComparison.OrdinalIgnoreCase)); }
     }
 
     /// <summary>Copies, stores and reads the state with the binary formatter.</summary>
