@@ -18,6 +18,7 @@ namespace CadHost
             string line = (keyin ?? "").Trim();
             string upper = line.ToUpperInvariant();
             DgnFile file = Session.Instance.ActiveFile;
+            StandardView standard;
             if (file == null)
             {
                 Console.WriteLine("host: no design file for key-in: " + line);
@@ -48,10 +49,10 @@ namespace CadHost
             {
                 Views.Fit(file, file.Data.Views[0]);
             }
-            else if (upper.StartsWith("VIEW ", StringComparison.Ordinal) && Views.IsStandard(line.Substring(5).Trim()))
+            else if (upper.StartsWith("VIEW ", StringComparison.Ordinal) && Views.TryStandard(line.Substring(5).Trim(), out standard))
             {
                 ViewData view = file.Data.Views[0];
-                view.Rotation = Views.Rotation((StandardView)Enum.Parse(typeof(StandardView), line.Substring(5).Trim(), true));
+                view.Rotation = Views.Rotation(standard);
                 Views.Fit(file, view);
             }
             else if (upper.StartsWith("SAVE IMAGE ", StringComparison.Ordinal))
@@ -86,9 +87,8 @@ namespace CadHost
 
     internal static class Views
     {
-        internal static bool IsStandard(string name)
+        internal static bool TryStandard(string name, out StandardView view)
         {
-            StandardView view;
             return Enum.TryParse(name, true, out view) && view != StandardView.NotStandard && !char.IsDigit(name[0]);
         }
 

@@ -116,11 +116,11 @@ namespace Bentley.DgnPlatformNET
             {
                 ParameterDefinition def = FindByLabel(kv.Key) ?? FindByAccessString(kv.Key);
                 if (def == null) { all = false; continue; }
-                double number;
+                double number = 0;
                 bool numeric = def.Type != ParameterType.String && def.Type != ParameterType.Boolean
                     && double.TryParse(kv.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out number);
                 set.Data.Values[def.DisplayLabel] = numeric
-                    ? (double.Parse(kv.Value, CultureInfo.InvariantCulture) / (factor == 0 ? 1 : factor)).ToString("R", CultureInfo.InvariantCulture)
+                    ? (number / (factor == 0 ? 1 : factor)).ToString("R", CultureInfo.InvariantCulture)
                     : kv.Value;
             }
             return all;
