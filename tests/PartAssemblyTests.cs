@@ -219,19 +219,27 @@ namespace MstMcp.Tests
         public void RegistriesLoadAgainAfterTheHostRestarts()
         {
             string design;
-            string partId, assemblyId;
+            string partId, assemblyId, placed, member;
+            object instanceId;
             using (BridgeClient client = m_host.Design("registries"))
             {
                 design = (string)client.Ok("session.info")["file"];
-                partId = (string)client.Ok("part.define", new { name = "Kept", source = new { elementIds = new[] { Line(client, 10, 0) } } })["partId"];
+                partId = DefineDoor(client, "Kept");
+                placed = (string)client.Ok("part.instantiate", new { partId, origin = new[] { 0, 0, 0 } })["instanceId"];
                 assemblyId = (string)client.Ok("assembly.create", new { name = "Kept" })["assemblyId"];
+                Dictionary<string, object> added = client.Ok("assembly.addPart", new { assemblyId, partId, origin = new[] { 0, 1000, 0 } });
+                instanceId = added["instanceId"];
+                member = (string)added["elementId"];
                 client.Ok("file.save");
             }
             using (var host = new HostProcess(design))
             using (BridgeClient client = host.Connect())
             {
-                Assert.Equal("Cell", ((Dictionary<string, object>)client.Ok("part.info", new { partId })["element"])["typeName"]);
                 Assert.Equal("Kept", ((IEnumerable)client.Ok("assembly.list", new { assemblyId })["items"]).Cast<Dictionary<string, object>>().Single()["name"]);
+                client.Ok("assembly.movePart", new { assemblyId, instanceId, translation = new[] { 5, 5 } });
+                AssertBox(BoxOf(5, 1005, 0, 505, 1105, 20), client.BBox(member));
+                Assert.Equal(2, client.Ok("part.setParams", new { partId, parameters = new { Width = 750 } })["updatedInstances"]);
+                AssertBox(BoxOf(0, 0, 0, 750, 100, 20), client.BBox(placed));
                 Assert.True(File.Exists(Path.Combine(MstMcp.Config.AddinConfig.DataDir, "parts.json")));
             }
         }

@@ -319,8 +319,8 @@ namespace MstMcp.Model
         }
 
         /// <summary>
-        /// After deserialization "instances" is a List&lt;object&gt;. It is replaced by a typed
-        /// list stored back in the record, so later Add calls change the data that Save writes. A
+        /// After deserialization "instances" is an object[]. It is replaced by a typed list
+        /// stored back in the record, so later Add calls change the data that Save writes. A
         /// missing or null entry becomes an empty list, and non-object items are dropped.
         /// </summary>
         private static List<Dictionary<string, object>> Instances(Dictionary<string, object> assembly)
@@ -334,7 +334,7 @@ namespace MstMcp.Model
             }
             List<Dictionary<string, object>> typed = o as List<Dictionary<string, object>>;
             if (typed != null) return typed;
-            List<object> raw = o as List<object>;
+            System.Collections.IEnumerable raw = o as System.Collections.IEnumerable;
             List<Dictionary<string, object>> converted = new List<Dictionary<string, object>>();
             if (raw != null)
             {

@@ -2089,7 +2089,7 @@ namespace MstMcp.Model
             var typed = raw as List<Dictionary<string, object>>;
             if (typed != null) return typed;
 
-            var list = raw as System.Collections.Generic.List<object>;
+            var list = raw as System.Collections.IEnumerable;
             typed = new List<Dictionary<string, object>>();
             if (list != null)
             {
