@@ -194,7 +194,7 @@ namespace MstMcp.Tests
         }
 
         [Fact]
-        public void MirrorAboutXZeroFlipsX()
+        public void MirrorReflectsAboutTheGivenPlane()
         {
             using (BridgeClient client = m_host.Design("mirror"))
             {
@@ -204,6 +204,12 @@ namespace MstMcp.Tests
                 string copy = FirstId(client.Ok("element.modify", new { op = "mirror", copy = true, elementIds = new[] { line }, mirrorPlane = new { origin = new[] { 0, 20, 0 }, normal = new[] { 0, 1, 0 } } }));
                 AssertBox(BoxOf(-110, 35, 0, -10, 35, 0), client.BBox(copy));
                 Assert.Equal("E_INVALID_ARGUMENT", client.Error("element.modify", new { op = "mirror", elementIds = new[] { line } }));
+
+                string tilted = client.Create(Line(0, 10, 100, 10));
+                client.Ok("element.modify", new { op = "mirror", elementIds = new[] { tilted }, mirrorPlane = new { origin = new[] { 0, 0, 0 }, normal = new[] { 0, 1, 1 } } });
+                AssertBox(BoxOf(0, 0, -10, 100, 0, -10), client.BBox(tilted));
+                client.Ok("element.modify", new { op = "mirror", elementIds = new[] { tilted }, mirrorPlane = new { origin = new[] { 0, 0, 0 }, normal = new[] { 0, 0, 0.5 } } });
+                AssertBox(BoxOf(0, 0, 10, 100, 0, 10), client.BBox(tilted));
             }
         }
 

@@ -457,11 +457,13 @@ namespace MstMcp.Model {
                 Units.UorToMaster(origin.X), Units.UorToMaster(origin.Y), Units.UorToMaster(origin.Z));
             DVector3d axis1;
             // axis1 is perpendicular to the normal: in XY it is the normal turned 90 degrees. Once
-            // the normal is within about 25.8 degrees of Z, the fixed Y axis is used instead.
-            if (Math.Abs(normal.Z) < 0.9) {
+            // the normal's direction is within about 25.8 degrees of Z, it is the normal turned 90
+            // degrees about X instead.
+            double length = Math.Sqrt(normal.X * normal.X + normal.Y * normal.Y + normal.Z * normal.Z);
+            if (Math.Abs(normal.Z) < 0.9 * length) {
                 axis1 = new DVector3d(-normal.Y, normal.X, 0);
             } else {
-                axis1 = new DVector3d(0, 1, 0);
+                axis1 = new DVector3d(0, normal.Z, -normal.Y);
             }
             // 第三基底：normal × axis1
             DVector3d axis2 = new DVector3d(
