@@ -89,6 +89,10 @@ namespace MstMcp.Tests
                 string a = Line(client, 0, 0, 30, 40), b = Line(client, 5, 5, -25, 45);
                 client.Ok("constraint.add", new { type = "Horizontal", elementIds = new[] { a } });
                 AssertBox(BoxOf(0, 0, 0, 50, 0, 0), client.BBox(a));
+                // A refused constraint leaves no undo step, so undo reverts the Horizontal.
+                Assert.Equal("E_CONSTRAINT_REJECTED", client.Error("constraint.add", new { type = "Radius", elementIds = new[] { a }, value = 5 }));
+                client.Ok("undo.undo");
+                AssertBox(BoxOf(0, 0, 0, 30, 40, 0), client.BBox(a));
                 client.Ok("constraint.add", new { type = "Vertical", elementIds = new[] { b } });
                 AssertBox(BoxOf(5, 5, 0, 5, 55, 0), client.BBox(b));
             }

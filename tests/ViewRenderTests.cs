@@ -60,6 +60,7 @@ namespace MstMcp.Tests
             using (BridgeClient client = m_host.Design("screenshot"))
             {
                 Box(client);
+                client.Ok("view.zoomExtents");
                 string path = Path.Combine(m_host.Folder, "shots", "box.png");
                 Dictionary<string, object> shot = client.Ok("render.screenshot", new { path });
                 Assert.Equal(path, shot["path"]);
@@ -72,6 +73,12 @@ namespace MstMcp.Tests
                 }
                 Assert.True(Drawn(path) > 100);
                 Assert.StartsWith(MstMcp.Config.AddinConfig.TempDir, (string)client.Ok("render.screenshot")["path"]);
+
+                // The image shows the active view's area, here the named view's window.
+                client.Ok("drawing.createNamedView", new { name = "Corner", center = new[] { 35, 45 }, width_mm = 50, height_mm = 50 });
+                string area = Path.Combine(m_host.Folder, "shots", "area.png");
+                client.Ok("render.screenshot", new { path = area });
+                Assert.NotEqual(File.ReadAllBytes(path), File.ReadAllBytes(area));
             }
         }
 

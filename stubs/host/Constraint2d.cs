@@ -32,11 +32,13 @@ namespace Bentley.DgnPlatformNET.Constraint2d
             var constraint = new ConstraintData
             {
                 Type = type, Elements = elements.Select(e => e.Record.Id).ToArray(),
-                Primitive1 = primitive1, Index1 = index1, Primitive2 = primitive2, Index2 = index2,
+                Index1 = index1, Index2 = index2,
                 Value = value, Variable = string.IsNullOrWhiteSpace(variable) ? null : variable
             };
-            model.File.Touch();
+            // The solver refuses before it changes anything, so a refused constraint leaves no undo step.
+            byte[] before = Serial.Bytes(model.File.Data);
             if (!Solver.Apply(model.Data, constraint)) return StatusInt.Error;
+            model.File.Touch(before);
             model.Data.Constraints.Add(constraint);
             return StatusInt.Success;
         }

@@ -18,7 +18,7 @@ namespace Bentley.DgnPlatformNET
 {
     public enum StatusInt { Success = 0, Error = 32768 }
     public enum DgnModelType { Normal, Sheet, Drawing, DgnComponentDefinition }
-    public enum DgnModelStatus { Success, InvalidModelName, DuplicateModelName, BadRequest }
+    public enum DgnModelStatus { Success, InvalidModelName, DuplicateModelName }
     public enum DgnSaveReason { None, UserRequestedSave }
     public enum DgnFileFormatType { V8 }
     public enum TextStyleProperty { Height, Width }
@@ -73,11 +73,11 @@ namespace Bentley.DgnPlatformNET
             return new DgnFile(path, Serial.Read<FileData>(File.ReadAllBytes(path)));
         }
 
-        /// <summary>Called before any change to the stored state: the first change of a step snapshots the state for undo.</summary>
-        internal void Touch()
+        /// <summary>Called before any change to the stored state (or after it, with the state before): the first change of a step snapshots the state for undo.</summary>
+        internal void Touch(byte[] before = null)
         {
             if (StepOpen) return;
-            UndoSteps.Push(Serial.Bytes(Data));
+            UndoSteps.Push(before ?? Serial.Bytes(Data));
             RedoSteps.Clear();
             StepOpen = true;
         }
@@ -93,6 +93,7 @@ namespace Bentley.DgnPlatformNET
             restored.Views = Data.Views;
             Data = restored;
             if (Data.Model(ActiveModel) == null) ActiveModel = Data.Models[0].Id;
+            if (!Data.Levels.Any(l => l.Id == ActiveLevel)) ActiveLevel = FileData.DefaultLevel;
             m_levels = null;
             return true;
         }
@@ -271,11 +272,11 @@ namespace Bentley.DgnPlatformNET
         public string FormName { get { return Data.Form; } set { Data.Form = value; } }
         public DPoint2d Origin { get { return Data.Origin; } set { Data.Origin = value; } }
         public double PlotScaleFactor { get { return Data.PlotScale; } set { Data.PlotScale = value; } }
-        public ElementId BorderAttachmentId { get { return ElementId.Of(Data.Border); } set { Data.Border = value.Value; } }
+        public ElementId BorderAttachmentId { set { } }
         public void SetSize(double width, double height) { Data.Width = width; Data.Height = height; }
         public void GetSize(out double width, out double height) { width = Data.Width; height = Data.Height; }
-        public void SetUnits(UnitDefinition units) { Data.Units = units.Label; }
-        public void SetMargins(double top, double left, double bottom, double right) { Data.Margins = new[] { top, left, bottom, right }; }
+        public void SetUnits(UnitDefinition units) { }
+        public void SetMargins(double top, double left, double bottom, double right) { }
     }
 
     /// <summary>The file's levels. Created levels wait in the cache until Write stores them.</summary>
@@ -401,12 +402,11 @@ namespace Bentley.DgnPlatformNET
     {
         private uint? m_color, m_weight;
         private LevelId? m_level;
-        private double? m_transparency;
 
         public void SetColor(uint color) { m_color = color; }
         public void SetWeight(uint weight) { m_weight = weight; }
         public void SetLevel(LevelId level) { m_level = level; }
-        public void SetTransparency(double transparency) { m_transparency = transparency; }
+        public void SetTransparency(double transparency) { }
 
         public bool Apply(Element element)
         {
@@ -415,7 +415,6 @@ namespace Bentley.DgnPlatformNET
             if (m_color.HasValue) rec.Color = m_color.Value;
             if (m_weight.HasValue) rec.Weight = m_weight.Value;
             if (m_level.HasValue) rec.Level = m_level.Value.Value;
-            if (m_transparency.HasValue) rec.Transparency = m_transparency.Value;
             return true;
         }
     }
@@ -522,7 +521,7 @@ namespace Bentley.DgnPlatformNET
         private readonly NamedGroupData m_data;
 
         public NamedGroup(string name, string description, NamedGroupFlags flags, DgnModel model)
-            : this(model, new NamedGroupData { Name = name, Description = description }) { }
+            : this(model, new NamedGroupData { Name = name }) { }
         internal NamedGroup(DgnModel model, NamedGroupData data) { m_model = model; m_data = data; }
 
         private bool Stored { get { return m_model.Data.Groups.Contains(m_data); } }
@@ -548,7 +547,6 @@ namespace Bentley.DgnPlatformNET
             if (Stored) return NamedGroupStatus.Success;
             if (new NamedGroupCollection(m_model).FindByName(m_data.Name) != null) return NamedGroupStatus.DuplicateName;
             m_model.File.Touch();
-            m_data.Id = m_model.File.NewId();
             m_model.Data.Groups.Add(m_data);
             return NamedGroupStatus.Success;
         }
@@ -576,9 +574,9 @@ namespace Bentley.DgnPlatformNET
 
     public sealed class ApplyViewClipOptions
     {
-        internal bool ClipBoundary, FrontBackClip;
+        internal bool ClipBoundary;
         public void SetClipBoundary(bool value) { ClipBoundary = value; }
-        public void SetApplyFrontBackClip(bool value) { FrontBackClip = value; }
+        public void SetApplyFrontBackClip(bool value) { }
     }
 
     /// <summary>A model of the same file shown in another model at an origin and scale.</summary>
@@ -622,10 +620,10 @@ namespace Bentley.DgnPlatformNET
             return Vec.Plus(view.Origin, half);
         }
 
-        public LevelId DgnAttachmentLevel { get { return new LevelId { Value = Data.Level }; } set { Change(); Data.Level = value.Value; } }
+        public LevelId DgnAttachmentLevel { set { } }
         public int NestDepth { get { return Data.NestDepth; } set { Change(); Data.NestDepth = value; } }
-        public void SetLocateLock(bool value) { Change(); Data.LocateLock = value; }
-        public void SetSnapLock(bool value) { Change(); Data.SnapLock = value; }
+        public void SetLocateLock(bool value) { }
+        public void SetSnapLock(bool value) { }
         public void SetIsDisplayed(bool value, bool unused, bool unused2) { Change(); Data.Displayed = value; }
 
         public StatusInt WriteToModel(bool unused)

@@ -20,7 +20,7 @@ namespace Bentley.DgnPlatformNET.Elements
         internal readonly DgnModel Model;
         internal readonly ElementRecord Record;
 
-        internal Element(DgnModel model, ElementRecord record) { Model = model; Record = record; }
+        internal Element(DgnModel model = null, ElementRecord record = null) { Model = model; Record = record; }
 
         internal static ElementRecord NewRecord(DgnModel model, ElementKind kind, Element template)
         {
@@ -240,10 +240,7 @@ namespace Bentley.DgnPlatformNET.Elements
     }
 
     /// <summary>Solids of the host's older kind; the stand-in never makes one.</summary>
-    public class SolidElement : Element
-    {
-        internal SolidElement(DgnModel model, ElementRecord rec) : base(model, rec) { }
-    }
+    public abstract class SolidElement : Element { }
 
     public class MeshHeaderElement : Element
     {
@@ -275,8 +272,5 @@ namespace Bentley.DgnPlatformNET.Elements
     }
 
     /// <summary>Shared cells of the host; the stand-in never makes one.</summary>
-    public class SharedCellElement : Element
-    {
-        internal SharedCellElement(DgnModel model, ElementRecord rec) : base(model, rec) { }
-    }
+    public abstract class SharedCellElement : Element { }
 }

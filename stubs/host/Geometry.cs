@@ -160,14 +160,13 @@ namespace Bentley.GeometryNET
 
     public class CurveVector
     {
-        public enum BoundaryType { None, Open, Outer, Inner }
+        public enum BoundaryType { Open, Outer }
 
         internal List<DPoint3d> Points;
-        internal BoundaryType Boundary;
 
         public static CurveVector CreateLinear(IList<DPoint3d> points, BoundaryType boundary, bool forceXY)
         {
-            return new CurveVector { Points = new List<DPoint3d>(points), Boundary = boundary };
+            return new CurveVector { Points = new List<DPoint3d>(points) };
         }
     }
 
@@ -189,20 +188,19 @@ namespace Bentley.GeometryNET
         }
     }
 
-    public enum SolidPrimitiveType { None, DgnTorusPipe, DgnCone, DgnBox, DgnSphere, DgnExtrusion, DgnRotationalSweep, DgnRuledSweep }
+    public enum SolidPrimitiveType { None, DgnTorusPipe, DgnCone, DgnBox, DgnSphere, DgnExtrusion, DgnRotationalSweep }
 
     public class DgnBoxDetail
     {
         internal DPoint3d BaseOrigin, TopOrigin;
         internal DVector3d VectorX, VectorY;
         internal double BaseX, BaseY, TopX, TopY;
-        internal bool Capped;
 
         public DgnBoxDetail(DPoint3d baseOrigin, DPoint3d topOrigin, DVector3d vectorX, DVector3d vectorY,
             double baseX, double baseY, double topX, double topY, bool capped)
         {
             BaseOrigin = baseOrigin; TopOrigin = topOrigin; VectorX = vectorX; VectorY = vectorY;
-            BaseX = baseX; BaseY = baseY; TopX = topX; TopY = topY; Capped = capped;
+            BaseX = baseX; BaseY = baseY; TopX = topX; TopY = topY;
         }
     }
 
@@ -211,11 +209,10 @@ namespace Bentley.GeometryNET
         internal DPoint3d CenterA, CenterB;
         internal DVector3d Vector0, Vector90;
         internal double RadiusA, RadiusB;
-        internal bool Capped;
 
         public DgnConeDetail(DPoint3d centerA, DPoint3d centerB, DVector3d vector0, DVector3d vector90, double radiusA, double radiusB, bool capped)
         {
-            CenterA = centerA; CenterB = centerB; Vector0 = vector0; Vector90 = vector90; RadiusA = radiusA; RadiusB = radiusB; Capped = capped;
+            CenterA = centerA; CenterB = centerB; Vector0 = vector0; Vector90 = vector90; RadiusA = radiusA; RadiusB = radiusB;
         }
     }
 
@@ -231,11 +228,10 @@ namespace Bentley.GeometryNET
         internal DPoint3d Center;
         internal DVector3d VectorX, VectorY;
         internal double MajorRadius, MinorRadius, SweepRadians;
-        internal bool Capped;
 
         public DgnTorusPipeDetail(DPoint3d center, DVector3d vectorX, DVector3d vectorY, double majorRadius, double minorRadius, double sweepRadians, bool capped)
         {
-            Center = center; VectorX = vectorX; VectorY = vectorY; MajorRadius = majorRadius; MinorRadius = minorRadius; SweepRadians = sweepRadians; Capped = capped;
+            Center = center; VectorX = vectorX; VectorY = vectorY; MajorRadius = majorRadius; MinorRadius = minorRadius; SweepRadians = sweepRadians;
         }
     }
 
@@ -243,8 +239,7 @@ namespace Bentley.GeometryNET
     {
         internal CurveVector Profile;
         internal DVector3d Vector;
-        internal bool Capped;
-        public DgnExtrusionDetail(CurveVector profile, DVector3d vector, bool capped) { Profile = profile; Vector = vector; Capped = capped; }
+        public DgnExtrusionDetail(CurveVector profile, DVector3d vector, bool capped) { Profile = profile; Vector = vector; }
     }
 
     public class DgnRotationalSweepDetail
@@ -252,8 +247,7 @@ namespace Bentley.GeometryNET
         internal CurveVector Profile;
         internal DRay3d Axis;
         internal Angle Sweep;
-        internal bool Capped;
-        public DgnRotationalSweepDetail(CurveVector profile, DRay3d axis, Angle sweep, bool capped) { Profile = profile; Axis = axis; Sweep = sweep; Capped = capped; }
+        public DgnRotationalSweepDetail(CurveVector profile, DRay3d axis, Angle sweep, bool capped) { Profile = profile; Axis = axis; Sweep = sweep; }
     }
 
     /// <summary>A solid kind and the element geometry the host builds from its detail.</summary>

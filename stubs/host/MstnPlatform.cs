@@ -28,7 +28,8 @@ namespace Bentley.MstnPlatformNET
         /// <summary>Changes until the matching EndUndoGroup form one undo step.</summary>
         public void StartUndoGroup()
         {
-            if (m_undoDepth++ == 0) EndStep();
+            EndStep();
+            m_undoDepth++;
         }
 
         public void EndUndoGroup()

@@ -16,7 +16,7 @@ using CadHost;
 namespace Bentley.DgnPlatformNET
 {
     public enum ParameterType { Distance, Angle, Area, Scalar, Int, Boolean, String, Custom }
-    public enum ParameterStatus { Success, Error, DuplicateName, NotFound, ReadOnly }
+    public enum ParameterStatus { Success, Error, DuplicateName, NotFound }
     public enum UpdateParametricCellDefStatus { Success, Error }
     public struct ParameterCsvSectionPresenceFlags { }
     public sealed class ParametricCellRemapTable { }
@@ -98,7 +98,7 @@ namespace Bentley.DgnPlatformNET
             if (string.IsNullOrWhiteSpace(label)) return ParameterStatus.Error;
             if (FindByLabel(label) != null) return ParameterStatus.DuplicateName;
             Model.File.Touch();
-            Model.Data.Parameters.Add(new ParameterData { Label = label, Access = label.Replace(" ", ""), Type = type, Value = value, Text = text, Hidden = hidden });
+            Model.Data.Parameters.Add(new ParameterData { Label = label, Access = label.Replace(" ", ""), Type = type, Value = value, Text = text });
             return ParameterStatus.Success;
         }
 
@@ -170,7 +170,7 @@ namespace Bentley.DgnPlatformNET
             if (data == null)
             {
                 m_model.File.Touch();
-                data = new ParameterSetData { Name = name, Description = description };
+                data = new ParameterSetData { Name = name };
                 foreach (ParameterData p in m_model.Data.Parameters)
                     data.Values[p.Label] = p.Text ?? p.Value.ToString("R", CultureInfo.InvariantCulture);
                 if (copyFrom != null)

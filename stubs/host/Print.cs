@@ -3,8 +3,8 @@
  * the add-in calls, written from those calls, and a PDF printer behind them. A printer reads its
  * forms from a plot configuration file (Default/pltcfg/pdf.pltcfg: lines "form=name;width;height"
  * in millimetres). Publishing writes one real PDF page per definition, sized from its form and
- * orientation, that draws the master model's elements and its attached models: a sheet's area is
- * printed at full size on the page, any other model is fitted to it.
+ * orientation, that draws the master model's elements and its attached models into the form's
+ * printable area: a sheet's area is printed at full size, any other model is fitted to the area.
  */
 using System;
 using System.Collections.Generic;
@@ -20,8 +20,8 @@ namespace Bentley.MstnPlatformNET.Print
 {
     public enum Units { Millimeters, Inches }
     public enum Orientation { Portrait, Landscape }
-    public enum ColorMode { Monochrome, Grayscale, TrueColor, Both }
-    public enum DesignAreaMode { View, Fence, Sheet }
+    public enum ColorMode { Both }
+    public enum DesignAreaMode { View, Sheet }
 
     public sealed class FileSpec
     {
@@ -126,7 +126,8 @@ namespace Bentley.MstnPlatformNET.Print
 
     internal sealed class PrinterForm : IPrinterForm
     {
-        internal double Width, Height;
+        internal double Width, Height, PrintableWidth, PrintableHeight;
+        internal DPoint2d Offset;
         internal Orientation Turn = Orientation.Portrait;
 
         public string Name { get; internal set; }
@@ -134,17 +135,19 @@ namespace Bentley.MstnPlatformNET.Print
         public Orientation Orientation { set { Turn = value; } }
         private static double Mm(double v, Units u) { return u == Units.Inches ? v * 25.4 : v; }
         public void SetTotalSize(DPoint2d size, Units units) { Width = Mm(size.X, units); Height = Mm(size.Y, units); }
-        public void SetPrintableSize(DPoint2d size, Units units) { }
-        public void SetPrintableOffset(DPoint2d offset, Units units) { }
+        public void SetPrintableSize(DPoint2d size, Units units) { PrintableWidth = Mm(size.X, units); PrintableHeight = Mm(size.Y, units); }
+        public void SetPrintableOffset(DPoint2d offset, Units units) { Offset = new DPoint2d(Mm(offset.X, units), Mm(offset.Y, units)); }
 
         /// <summary>The page in millimetres, long side across for landscape.</summary>
-        internal DPoint2d Page
+        internal DPoint2d Page { get { return Turned(Width, Height); } }
+
+        /// <summary>The printable area in millimetres, turned as the page; the whole page until one is set.</summary>
+        internal DPoint2d Printable { get { return PrintableWidth > 0 && PrintableHeight > 0 ? Turned(PrintableWidth, PrintableHeight) : Page; } }
+
+        private DPoint2d Turned(double width, double height)
         {
-            get
-            {
-                double lo = Math.Min(Width, Height), hi = Math.Max(Width, Height);
-                return Turn == Orientation.Landscape ? new DPoint2d(hi, lo) : new DPoint2d(lo, hi);
-            }
+            double lo = Math.Min(width, height), hi = Math.Max(width, height);
+            return Turn == Orientation.Landscape ? new DPoint2d(hi, lo) : new DPoint2d(lo, hi);
         }
     }
 
@@ -188,6 +191,8 @@ namespace Bentley.MstnPlatformNET.Print
         internal string FileName;
         internal PrinterForm Form;
         internal bool FitRange;
+        /// <summary>Paper millimetres per master unit on the last published page.</summary>
+        internal double MmPerMaster;
 
         public string MasterModelName { get; set; }
         public bool PrintBorder { set { } }
@@ -204,10 +209,10 @@ namespace Bentley.MstnPlatformNET.Print
         public bool DgnStateStoreNamedViews { set { } }
         public int ViewIndex { get { return 0; } }
         public double ScaleMU { get { return 1; } }
-        public double ScalePU { get { return 1; } }
+        public double ScalePU { get { return MmPerMaster; } }
         public bool IsFenceDefined { get { return FitRange; } }
         public DPoint2d FormTotalSize { get { return Form == null ? new DPoint2d() : Form.Page; } }
-        public DPoint2d FormPrintableSize { get { return FormTotalSize; } }
+        public DPoint2d FormPrintableSize { get { return Form == null ? new DPoint2d() : Form.Printable; } }
         public bool IsFullSheet { set { } }
         public bool AutoCenter { set { } }
         public bool AutoPaperSize { set { } }
@@ -265,7 +270,9 @@ namespace Bentley.MstnPlatformNET.Print
             {
                 ModelData model = d.Model;
                 if (model == null || d.Form == null) return false;
-                pages.Add(PdfPage.Of(Session.Instance.ActiveFile.Data, model, d.Form.Page));
+                PdfPage page = PdfPage.Of(Session.Instance.ActiveFile.Data, model, d.Form);
+                d.MmPerMaster = page.MmPerMaster;
+                pages.Add(page);
             }
             try
             {
@@ -285,21 +292,23 @@ namespace Bentley.MstnPlatformNET.Print
     internal sealed class PdfPage
     {
         private const double PointsPerMm = 72 / 25.4;
-        internal double WidthPt, HeightPt;
+        internal double WidthPt, HeightPt, MmPerMaster;
         internal readonly StringBuilder Content = new StringBuilder();
 
         private static string N(double v) { return v.ToString("0.###", CultureInfo.InvariantCulture); }
 
-        internal static PdfPage Of(FileData file, ModelData model, DPoint2d pageMm)
+        /// <summary>The model drawn into the form's printable area, which starts at its offset from the page's corner.</summary>
+        internal static PdfPage Of(FileData file, ModelData model, PrinterForm form)
         {
-            var page = new PdfPage { WidthPt = pageMm.X * PointsPerMm, HeightPt = pageMm.Y * PointsPerMm };
+            var page = new PdfPage { WidthPt = form.Page.X * PointsPerMm, HeightPt = form.Page.Y * PointsPerMm };
+            double areaW = form.Printable.X * PointsPerMm, areaH = form.Printable.Y * PointsPerMm;
             List<ElementRecord> records = Scene.Placed(file, model, 1);
             // A sheet prints its area from its origin at full size; anything else is fitted with a margin.
             double scale, x0, y0;
             if (model.Sheet != null && model.Sheet.Width > 0 && model.Sheet.Height > 0)
             {
                 double w = model.Sheet.Width * FileData.UorPerMaster, h = model.Sheet.Height * FileData.UorPerMaster;
-                scale = Math.Min(page.WidthPt / w, page.HeightPt / h);
+                scale = Math.Min(areaW / w, areaH / h);
                 x0 = model.Sheet.Origin.X * FileData.UorPerMaster;
                 y0 = model.Sheet.Origin.Y * FileData.UorPerMaster;
             }
@@ -309,10 +318,13 @@ namespace Bentley.MstnPlatformNET.Print
                 foreach (ElementRecord r in records) r.Geometry.Extremes(points);
                 DRange3d range = points.Count == 0 ? new DRange3d() : Vec.Range(points);
                 double w = Math.Max(range.High.X - range.Low.X, 1e-9), h = Math.Max(range.High.Y - range.Low.Y, 1e-9);
-                scale = 0.9 * Math.Min(page.WidthPt / w, page.HeightPt / h);
-                x0 = (range.Low.X + range.High.X) / 2 - page.WidthPt / 2 / scale;
-                y0 = (range.Low.Y + range.High.Y) / 2 - page.HeightPt / 2 / scale;
+                scale = 0.9 * Math.Min(areaW / w, areaH / h);
+                x0 = (range.Low.X + range.High.X) / 2 - areaW / 2 / scale;
+                y0 = (range.Low.Y + range.High.Y) / 2 - areaH / 2 / scale;
             }
+            x0 -= form.Offset.X * PointsPerMm / scale;
+            y0 -= form.Offset.Y * PointsPerMm / scale;
+            page.MmPerMaster = scale / PointsPerMm * FileData.UorPerMaster;
             page.Content.Append("0 0 0 RG 0 0 0 rg 0.5 w 1 J 1 j\n");
             foreach (ElementRecord r in records)
             {

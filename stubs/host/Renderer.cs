@@ -1,8 +1,8 @@
 /*
  * Plain stand-in for the CAD host: a plain renderer for SAVE IMAGE. It draws the active model's
- * elements, and the models attached to it, in the active view's orientation, fitted to a PNG with
- * System.Drawing: edges in wireframe mode, filled faces (far ones first, shaded by how much they
- * face the viewer) in smooth and every other mode.
+ * elements, and the models attached to it, as the active view shows them (its area, with a margin,
+ * and its orientation), to a PNG with System.Drawing: edges in wireframe mode, filled faces (far
+ * ones first, shaded by how much they face the viewer) in smooth and every other mode.
  */
 using System;
 using System.Collections.Generic;
@@ -85,10 +85,10 @@ namespace CadHost
             {
                 g.Clear(Color.White);
                 g.SmoothingMode = SmoothingMode.AntiAlias;
-                DRange3d r = Vec.Range(edges.Concat(faces).SelectMany(x => x.Value));
-                if (r.Low.X > r.High.X) return bitmap;
-                double scale = 0.9 * Math.Min(Width / Math.Max(r.High.X - r.Low.X, 1e-9), Height / Math.Max(r.High.Y - r.Low.Y, 1e-9));
-                double cx = (r.Low.X + r.High.X) / 2, cy = (r.Low.Y + r.High.Y) / 2;
+                // The view's area: Origin is its corner in world axes, Delta its size along the view's axes.
+                DPoint3d low = toView.Apply(view.Origin);
+                double scale = 0.9 * Math.Min(Width / Math.Max(view.Delta.X, 1e-9), Height / Math.Max(view.Delta.Y, 1e-9));
+                double cx = low.X + view.Delta.X / 2, cy = low.Y + view.Delta.Y / 2;
                 Func<DPoint3d, PointF> pixel = p => new PointF((float)(Width / 2 + (p.X - cx) * scale), (float)(Height / 2 - (p.Y - cy) * scale));
                 DVector3d light = Vec.Unit(new DVector3d(0.4, 0.6, 1));
 

@@ -23,7 +23,6 @@ namespace CadHost
         internal ElementKind Kind;
         internal int Level;
         internal uint Color, Weight;
-        internal double Transparency;
         internal Shape Geometry;
         internal SolidPrimitiveType SolidType;
         /// <summary>Cells: the cell name and the child records.</summary>
@@ -64,8 +63,7 @@ namespace CadHost
     [Serializable]
     internal sealed class NamedGroupData
     {
-        internal ulong Id;
-        internal string Name, Description;
+        internal string Name;
         internal List<ulong> Members = new List<ulong>();
     }
 
@@ -74,9 +72,8 @@ namespace CadHost
     {
         internal ulong Id;
         internal string FileName, ModelName, LogicalName;
-        internal int Level;
         internal int NestDepth;
-        internal bool LocateLock, SnapLock, Displayed = true, Clipped;
+        internal bool Displayed = true, Clipped;
         internal DPoint3d MasterOrigin, RefOrigin;
         internal double StoredScale = 1;
         internal string NamedView;
@@ -90,11 +87,8 @@ namespace CadHost
         internal string Name = "", Form = "";
         internal uint Number;
         internal double Width, Height;
-        internal string Units = "mm";
-        internal double[] Margins = new double[4];
         internal DPoint2d Origin;
         internal double PlotScale = 1;
-        internal ulong Border;
     }
 
     [Serializable]
@@ -104,13 +98,12 @@ namespace CadHost
         internal ParameterType Type;
         internal double Value;
         internal string Text;
-        internal bool Hidden;
     }
 
     [Serializable]
     internal sealed class ParameterSetData
     {
-        internal string Name, Description;
+        internal string Name;
         internal Dictionary<string, string> Values = new Dictionary<string, string>();
     }
 
@@ -119,7 +112,7 @@ namespace CadHost
     {
         internal Constraint2dType Type;
         internal ulong[] Elements;
-        internal int Primitive1, Index1, Primitive2, Index2;
+        internal int Index1, Index2;
         internal double Value;
         internal string Variable;
     }
