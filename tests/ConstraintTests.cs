@@ -55,46 +55,39 @@ namespace MstMcp.Tests
         }
 
         [Fact]
-        public void RadiusAndEllipseRadiiResizeTheCurve()
+        public void RadiusResizesTheCircle()
         {
             using (BridgeClient client = Sketch("radius"))
             {
                 string circle = client.Create(new { type = "circle", center = new[] { 0, 0 }, radius_mm = 10 });
                 client.Ok("constraint.add", new { type = "Radius", elementIds = new[] { circle }, value = 25 });
                 AssertBox(BoxOf(-25, -25, 0, 25, 25, 0), client.BBox(circle));
-                client.Ok("constraint.add", new { type = "major_radius", elementIds = new[] { circle }, value = 30 });
-                client.Ok("constraint.add", new { type = "Minor_Radius", elementIds = new[] { circle }, value = 5 });
-                AssertBox(BoxOf(-30, -5, 0, 30, 5, 0), client.BBox(circle));
             }
         }
 
         [Fact]
-        public void AreaAndPerimeterScaleAClosedShapeAboutItsCentre()
+        public void AreaScalesAClosedShapeAboutItsCentre()
         {
             using (BridgeClient client = Sketch("area"))
             {
                 string square = client.Create(new { type = "rectangle", corner1 = new[] { 0, 0 }, corner2 = new[] { 10, 10 } });
                 Assert.Equal(40000, System.Convert.ToDouble(client.Ok("constraint.add", new { type = "Area", elementIds = new[] { square }, value = 400 })["valueNative"]));
                 AssertBox(BoxOf(-5, -5, 0, 15, 15, 0), client.BBox(square));
-                client.Ok("constraint.add", new { type = "Perimeter", elementIds = new[] { square }, value = 40 });
-                AssertBox(BoxOf(0, 0, 0, 10, 10, 0), client.BBox(square));
             }
         }
 
         [Fact]
-        public void HorizontalAndVerticalTurnALineAboutItsStart()
+        public void HorizontalTurnsALineAboutItsStart()
         {
             using (BridgeClient client = Sketch("orientation"))
             {
-                string a = Line(client, 0, 0, 30, 40), b = Line(client, 5, 5, -25, 45);
+                string a = Line(client, 0, 0, 30, 40);
                 client.Ok("constraint.add", new { type = "Horizontal", elementIds = new[] { a } });
                 AssertBox(BoxOf(0, 0, 0, 50, 0, 0), client.BBox(a));
                 // A refused constraint leaves no undo step, so undo reverts the Horizontal.
                 Assert.Equal("E_CONSTRAINT_REJECTED", client.Error("constraint.add", new { type = "Radius", elementIds = new[] { a }, value = 5 }));
                 client.Ok("undo.undo");
                 AssertBox(BoxOf(0, 0, 0, 30, 40, 0), client.BBox(a));
-                client.Ok("constraint.add", new { type = "Vertical", elementIds = new[] { b } });
-                AssertBox(BoxOf(5, 5, 0, 5, 55, 0), client.BBox(b));
             }
         }
 

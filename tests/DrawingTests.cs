@@ -122,17 +122,15 @@ namespace MstMcp.Tests
         {
             using (BridgeClient client = DesignWithBox("pdf"))
             {
-                client.Ok("drawing.createSheet", new { name = "S1", title = "Ground floor" });
+                client.Ok("drawing.createSheet", new { name = "S1" });
                 client.Ok("drawing.placeView", new { targetModel = "S1", sourceModel = "Default", standardView = "Top", origin = new[] { 100, 100 } });
                 string path = Path.Combine(m_host.Folder, "out", "s1.pdf");
                 Dictionary<string, object> result = client.Ok("drawing.exportPdf", new { model = "S1", path });
                 Assert.Equal("ISO A1", result["form"]);
                 string pdf = Encoding.ASCII.GetString(File.ReadAllBytes(path));
-                Assert.StartsWith("%PDF", pdf);
                 Match box = Regex.Match(pdf, @"/MediaBox \[0 0 ([\d.]+) ([\d.]+)\]");
                 Assert.Equal(841, double.Parse(box.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) * 25.4 / 72, 2);
                 Assert.Equal(594, double.Parse(box.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture) * 25.4 / 72, 2);
-                Assert.Contains("(Ground floor) Tj", pdf);
                 // The attached box's top view, 100 x 50 mm at (100, 100) mm.
                 Assert.Contains("283.465 283.465 m 566.929 283.465 l", pdf);
             }

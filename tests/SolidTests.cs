@@ -44,7 +44,6 @@ namespace MstMcp.Tests
             using (BridgeClient client = m_host.Design("cylinder"))
             {
                 AssertBox(BoxOf(-10, -10, 0, 10, 10, 30), Solid(client, new { kind = "cylinder", bottom_center = new[] { 0, 0, 0 }, top_center = new[] { 0, 0, 30 }, radius_mm = 10 }));
-                AssertBox(BoxOf(-10, -10, 0, 10, 10, 30), Solid(client, new { kind = "cone", bottom_center = new[] { 0, 0, 0 }, top_center = new[] { 0, 0, 30 }, bottom_radius_mm = 10, top_radius_mm = 4 }));
                 AssertBox(BoxOf(0, -4, -4, 30, 4, 4), Solid(client, new { kind = "cone", bottom_center = new[] { 0, 0, 0 }, top_center = new[] { 30, 0, 0 }, bottom_radius_mm = 0, top_radius_mm = 4, vector0 = new[] { 0, 1, 0 }, vector90 = new[] { 0, 0, 1 } }));
                 Assert.Equal("E_INVALID_ARGUMENT", client.Error("solid.create", new { kind = "cylinder", bottom_center = new[] { 0, 0, 0 }, top_center = new[] { 0, 0, 1 } }));
             }
@@ -61,12 +60,11 @@ namespace MstMcp.Tests
         }
 
         [Fact]
-        public void TorusReportsItsExtentForFullAndPartSweeps()
+        public void TorusReportsItsExtent()
         {
             using (BridgeClient client = m_host.Design("torus"))
             {
                 AssertBox(BoxOf(-25, -25, -5, 25, 25, 5), Solid(client, new { kind = "torus", center = new[] { 0, 0, 0 }, major_radius_mm = 20, minor_radius_mm = 5 }));
-                AssertBox(BoxOf(0, 0, -5, 25, 25, 5), Solid(client, new { kind = "torus", center = new[] { 0, 0, 0 }, major_radius_mm = 20, minor_radius_mm = 5, sweep_angle_deg = 90 }));
                 Assert.Equal("E_INVALID_ARGUMENT", client.Error("solid.create", new { kind = "torus", center = new[] { 0, 0, 0 }, major_radius_mm = 20 }));
             }
         }

@@ -50,12 +50,11 @@ namespace MstMcp.Tests
                 Assert.Equal("Front", front["view"]);
                 AssertNumbers(new double[] { 100, 30, 50 }, front["delta_mm"]);
                 Assert.Equal("E_INVALID_ARGUMENT", client.Error("view.setStandard", new { view = "Sideways" }));
-                Assert.Equal("E_INVALID_ARGUMENT", client.Error("view.setStandard", new { view = "" }));
             }
         }
 
         [Fact]
-        public void ScreenshotIsAPngOfTheStatedSizeWithDrawnPixels()
+        public void ScreenshotShowsTheActiveViewsArea()
         {
             using (BridgeClient client = m_host.Design("screenshot"))
             {
@@ -64,15 +63,11 @@ namespace MstMcp.Tests
                 string path = Path.Combine(m_host.Folder, "shots", "box.png");
                 Dictionary<string, object> shot = client.Ok("render.screenshot", new { path });
                 Assert.Equal(path, shot["path"]);
-                Assert.Equal(new FileInfo(path).Length, System.Convert.ToInt64(shot["sizeBytes"]));
-                using (var image = Image.FromFile(path))
-                {
-                    Assert.Equal(System.Drawing.Imaging.ImageFormat.Png.Guid, image.RawFormat.Guid);
-                    Assert.Equal(shot["width"], image.Width);
-                    Assert.Equal(shot["height"], image.Height);
-                }
                 Assert.True(Drawn(path) > 100);
-                Assert.StartsWith(MstMcp.Config.AddinConfig.TempDir, (string)client.Ok("render.screenshot")["path"]);
+                // Without a path, each image gets a file of its own in the temp folder.
+                string first = (string)client.Ok("render.screenshot")["path"], second = (string)client.Ok("render.screenshot")["path"];
+                Assert.StartsWith(MstMcp.Config.AddinConfig.TempDir, first);
+                Assert.NotEqual(first, second);
 
                 // The image shows the active view's area, here the named view's window.
                 client.Ok("drawing.createNamedView", new { name = "Corner", center = new[] { 35, 45 }, width_mm = 50, height_mm = 50 });

@@ -1,6 +1,6 @@
 /*
  * Saves images of the active view through the host's key-ins. Screenshot runs SAVE IMAGE into a
- * path (by default a time-stamped PNG in the temp folder) and reports the file's size and its
+ * path (by default a time-stamped PNG of its own in the temp folder) and reports the file's size and its
  * pixel size read back with System.Drawing; a key-in that writes no file gives E_RENDER_FAILED.
  * Render first sets the render mode with RENDER VIEW and then takes the same screenshot.
  */
@@ -38,7 +38,7 @@ namespace MstMcp.Model
         {
             string path = JsonUtil.GetString(p, "path", null);
             if (string.IsNullOrWhiteSpace(path))
-                path = Path.Combine(AddinConfig.TempDir, "screenshot-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".png");
+                path = Path.Combine(AddinConfig.TempDir, "screenshot-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".png");
             string dir = Path.GetDirectoryName(path);
             if (!string.IsNullOrEmpty(dir))
                 Directory.CreateDirectory(dir);
