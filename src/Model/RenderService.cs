@@ -1,7 +1,8 @@
 /*
  * Saves images of the active view through the host's key-ins. Screenshot runs SAVE IMAGE into a
- * path (by default a time-stamped PNG of its own in the temp folder) and reports the file's size and its
- * pixel size read back with System.Drawing; a key-in that writes no file gives E_RENDER_FAILED.
+ * path (by default a time-stamped PNG of its own in the temp folder) and reports the file's size
+ * and its pixel size read back with System.Drawing; a key-in that writes no file gives
+ * E_RENDER_FAILED.
  * Render first sets the render mode with RENDER VIEW and then takes the same screenshot.
  */
 using System;

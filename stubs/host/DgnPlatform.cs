@@ -614,7 +614,7 @@ namespace Bentley.DgnPlatformNET
         }
 
         /// <summary>The world point at the middle of a view.</summary>
-        private static DPoint3d ViewCenter(ViewData view)
+        internal static DPoint3d ViewCenter(ViewData view)
         {
             DVector3d half = view.Rotation.Transposed().Apply(Vec.Scale(new DVector3d(view.Delta.X, view.Delta.Y, view.Delta.Z), 0.5));
             return Vec.Plus(view.Origin, half);

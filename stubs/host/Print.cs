@@ -300,8 +300,9 @@ namespace Bentley.MstnPlatformNET.Print
         /// <summary>The model drawn into the form's printable area, which starts at its offset from the page's corner.</summary>
         internal static PdfPage Of(FileData file, ModelData model, PrinterForm form)
         {
-            var page = new PdfPage { WidthPt = form.Page.X * PointsPerMm, HeightPt = form.Page.Y * PointsPerMm };
-            double areaW = form.Printable.X * PointsPerMm, areaH = form.Printable.Y * PointsPerMm;
+            DPoint2d pageMm = form.Page, areaMm = form.Printable;
+            var page = new PdfPage { WidthPt = pageMm.X * PointsPerMm, HeightPt = pageMm.Y * PointsPerMm };
+            double areaW = areaMm.X * PointsPerMm, areaH = areaMm.Y * PointsPerMm;
             List<ElementRecord> records = Scene.Placed(file, model, 1);
             // A sheet prints its area from its origin at full size; anything else is fitted with a margin.
             double scale, x0, y0;

@@ -85,10 +85,10 @@ namespace CadHost
             {
                 g.Clear(Color.White);
                 g.SmoothingMode = SmoothingMode.AntiAlias;
-                // The view's area: Origin is its corner in world axes, Delta its size along the view's axes.
-                DPoint3d low = toView.Apply(view.Origin);
+                // The view's area: its middle at the image's centre, Delta its size along the view's axes.
+                DPoint3d center = toView.Apply(DgnAttachment.ViewCenter(view));
                 double scale = 0.9 * Math.Min(Width / Math.Max(view.Delta.X, 1e-9), Height / Math.Max(view.Delta.Y, 1e-9));
-                double cx = low.X + view.Delta.X / 2, cy = low.Y + view.Delta.Y / 2;
+                double cx = center.X, cy = center.Y;
                 Func<DPoint3d, PointF> pixel = p => new PointF((float)(Width / 2 + (p.X - cx) * scale), (float)(Height / 2 - (p.Y - cy) * scale));
                 DVector3d light = Vec.Unit(new DVector3d(0.4, 0.6, 1));
 
