@@ -185,11 +185,15 @@ namespace MstMcp.Tests
                 AssertBox(BoxOf(5, 105, 0, 15, 105, 0), client.BBox(members[0]));
                 client.Ok("assembly.transform", new { assemblyId, rotation_deg = 90 });
                 AssertBox(BoxOf(-105, 5, 0, -105, 15, 0), client.BBox(members[0]));
+                // Translation wins over scale, and a rotation adds to the stored angle.
+                client.Ok("assembly.movePart", new { assemblyId, instanceId = added["instanceId"], translation = new[] { 1, 0 }, scale = 2 });
+                client.Ok("assembly.movePart", new { assemblyId, instanceId = added["instanceId"], rotation_deg = 10 });
 
                 var record = ((IEnumerable)client.Ok("assembly.list", new { assemblyId })["items"]).Cast<Dictionary<string, object>>().Single();
                 var instance = ((IEnumerable)record["instances"]).Cast<Dictionary<string, object>>().Single();
-                Assert.Equal(new double[] { 5, 105, 0 }, Numbers(instance["origin"]));
-                Assert.Equal(90, System.Convert.ToDouble(instance["rotation_deg"]));
+                AssertNumbers(new double[] { -104, 5, 0 }, instance["origin"]);
+                Assert.Equal(100, System.Convert.ToDouble(instance["rotation_deg"]), 9);
+                Assert.Equal(1, System.Convert.ToDouble(instance["scale"]));
                 Assert.Equal("E_INSTANCE_NOT_FOUND", client.Error("assembly.movePart", new { assemblyId, instanceId = "inst.none", translation = new[] { 1, 0 } }));
             }
         }
@@ -230,6 +234,7 @@ namespace MstMcp.Tests
                 Dictionary<string, object> added = client.Ok("assembly.addPart", new { assemblyId, partId, origin = new[] { 0, 1000, 0 } });
                 instanceId = added["instanceId"];
                 member = (string)added["elementId"];
+                client.Ok("part.setParams", new { partId, parameters = new { Width = 600 } });
                 client.Ok("file.save");
             }
             using (var host = new HostProcess(design))
@@ -237,7 +242,7 @@ namespace MstMcp.Tests
             {
                 Assert.Equal("Kept", ((IEnumerable)client.Ok("assembly.list", new { assemblyId })["items"]).Cast<Dictionary<string, object>>().Single()["name"]);
                 client.Ok("assembly.movePart", new { assemblyId, instanceId, translation = new[] { 5, 5 } });
-                AssertBox(BoxOf(5, 1005, 0, 505, 1105, 20), client.BBox(member));
+                AssertBox(BoxOf(5, 1005, 0, 605, 1105, 20), client.BBox(member));
                 Assert.Equal(2, client.Ok("part.setParams", new { partId, parameters = new { Width = 750 } })["updatedInstances"]);
                 AssertBox(BoxOf(0, 0, 0, 750, 100, 20), client.BBox(placed));
                 Assert.True(File.Exists(Path.Combine(MstMcp.Config.AddinConfig.DataDir, "parts.json")));

@@ -139,12 +139,13 @@ namespace MstMcp.Model
                 overrides[kv.Key] = Convert.ToString(kv.Value);
 
             DgnModel model = SessionService.GetActiveModel();
+            // The group is found before the part is placed, so a missing group leaves no elements.
+            NamedGroup grp = FindGroup(aid, model);
             // A part may produce several elements. All of them become group members and are stored
             // in "elementIds", and the first is also kept as "elementId".
             List<string> instantiatedIds = PartService.InstantiateElements(partId, origin, rot, sc, paramSet, overrides);
             if (instantiatedIds.Count == 0) throw new McpException("E_INTERNAL", "part instantiation created no elements");
 
-            NamedGroup grp = FindGroup(aid, model);
             foreach (string elementId in instantiatedIds)
             {
                 NamedGroupStatus agst = grp.AddMember(JsonUtil.ParseElementId(elementId), model, new NamedGroupMemberFlags());
@@ -187,10 +188,14 @@ namespace MstMcp.Model
             Dictionary<string, object> inst = FindInstance(asm, instId);
             DTransform3d xfm = BuildTransform(p, inst, true);
             foreach (string elementId in InstanceElementIds(inst))
-                ElementUtil.GetElement(elementId).ApplyTransform(new TransformInfo(xfm));
-            // The record is updated only after every element has been transformed. An exception
-            // part-way leaves the record and the file unchanged.
-            ApplyTransformToRegistry(inst, p);
+            {
+                Element element = ElementUtil.GetElement(elementId);
+                element.ApplyTransform(new TransformInfo(xfm));
+                element.ReplaceInModel(element);
+            }
+            // The record is updated only after every element has been transformed and rewritten.
+            // An exception part-way leaves the record unchanged.
+            ApplyTransformToRegistry(inst, p, xfm);
             Save();
             Envelope.BumpStateVersion();
             return Envelope.Ok(new Dictionary<string, object> { { "assemblyId", aid }, { "instanceId", JsonUtil.GetString(inst, "instanceId", "") } });
@@ -212,10 +217,17 @@ namespace MstMcp.Model
                 {
                     DTransform3d xfm = BuildTransform(p, inst, false);
                     foreach (string elementId in InstanceElementIds(inst))
-                        ElementUtil.GetElement(elementId).ApplyTransform(new TransformInfo(xfm));
-                    ApplyTransformToRegistry(inst, p);
+                    {
+                        Element element = ElementUtil.GetElement(elementId);
+                        element.ApplyTransform(new TransformInfo(xfm));
+                        element.ReplaceInModel(element);
+                    }
+                    ApplyTransformToRegistry(inst, p, xfm);
                     moved++;
                 }
+                // A request without translation, rotation_deg or scale fails as a whole; other
+                // failures skip just that instance.
+                catch (McpException ex) when (ex.Code == "E_INVALID_ARGUMENT") { throw; }
                 catch (Exception ex) { AddinLog.Warn("assembly transform skip: " + ex.Message); }
             }
             Save();
@@ -412,23 +424,29 @@ namespace MstMcp.Model
             throw new McpException("E_INVALID_ARGUMENT", "translation, rotation_deg or scale is required");
         }
 
-        private static void ApplyTransformToRegistry(Dictionary<string, object> instance, Dictionary<string, object> p)
+        private static void ApplyTransformToRegistry(Dictionary<string, object> instance, Dictionary<string, object> p, DTransform3d xfm)
         {
+            // The record follows the one transform that BuildTransform applied, in the same order:
+            // translation, then rotation, then scale. An origin with fewer than three values is
+            // reset to zeros first.
+            List<double> origin = new List<double>();
+            object oo;
+            if (instance.TryGetValue("origin", out oo)) { try { origin = JsonUtil.ToDoubleList(oo); } catch { } }
+            if (origin.Count < 3) origin = new List<double> { 0, 0, 0 };
             // The stored origin moves by the translation. For example, origin [100, 0, 0] moved by
-            // [10, 5] becomes [110, 5, 0]. An origin with fewer than three values is reset to
-            // zeros first.
+            // [10, 5] becomes [110, 5, 0].
             if (JsonUtil.Has(p, "translation"))
             {
                 List<double> t = JsonUtil.ToDoubleList(p["translation"]);
-                List<double> origin = new List<double>();
-                object oo;
-                if (instance.TryGetValue("origin", out oo)) { try { origin = JsonUtil.ToDoubleList(oo); } catch { } }
-                if (origin.Count < 3) origin = new List<double> { 0, 0, 0 };
                 instance["origin"] = new List<double> { origin[0] + t[0], origin[1] + (t.Count > 1 ? t[1] : 0), origin[2] + (t.Count > 2 ? t[2] : 0) };
+                return;
             }
-            // Rotation and scale are stored as the values given in the request.
-            if (JsonUtil.Has(p, "rotation_deg")) instance["rotation_deg"] = JsonUtil.GetDouble(p, "rotation_deg", 0);
-            if (JsonUtil.Has(p, "scale")) instance["scale"] = JsonUtil.GetDouble(p, "scale", 1);
+            // A rotation or scale carries the origin round its pivot, the rotation adds to the
+            // stored angle and the scale multiplies the stored scale.
+            DPoint3d moved = xfm.Multiply(Units.PointFromMm(origin.ToArray()));
+            instance["origin"] = new List<double>(Units.PointToMm(moved));
+            if (JsonUtil.Has(p, "rotation_deg")) instance["rotation_deg"] = JsonUtil.GetDouble(instance, "rotation_deg", 0) + JsonUtil.GetDouble(p, "rotation_deg", 0);
+            else instance["scale"] = JsonUtil.GetDouble(instance, "scale", 1) * JsonUtil.GetDouble(p, "scale", 1);
         }
     }
 }

@@ -142,8 +142,9 @@ namespace MstMcp.Model
             string variable = JsonUtil.GetString(p, "variable", null);
             bool wantsVariable = !string.IsNullOrWhiteSpace(variable);
             // Both conflict checks see only constraints recorded by this class in this process, so
-            // constraints that already exist in a model are not detected.
-            if (!force && type == Constraint2dType.Coincident && s_variableModels.ContainsKey(key))
+            // constraints that already exist in a model are not detected. A Coincident that itself
+            // asks for a variable is refused as well.
+            if (!force && type == Constraint2dType.Coincident && (wantsVariable || s_variableModels.ContainsKey(key)))
                 throw new McpException("E_CONSTRAINT_CONFLICT", "Coincident cannot be combined with parameter-bound constraints in the same model on 10.17 (it crashes MicroStation); use a separate model");
             if (!force && wantsVariable && s_coincidentModels.ContainsKey(key))
                 throw new McpException("E_CONSTRAINT_CONFLICT", "parameter-bound constraints cannot be combined with Coincident in the same model on 10.17 (it crashes MicroStation); use a separate model");

@@ -71,6 +71,7 @@ namespace MstMcp.Model
             NamedViewStatus status = view.WriteToFile();
             if (status != NamedViewStatus.Success)
                 throw new McpException("E_INTERNAL", "WriteToFile failed: " + status);
+            Envelope.BumpStateVersion();
 
             // The model entry echoes the requested name, which is null when no model was given.
             return Envelope.Ok(new System.Collections.Generic.Dictionary<string, object>
@@ -434,6 +435,9 @@ namespace MstMcp.Model
                 attachment.StoredScale = scale;
                 scaled = true;
             }
+            // The new origin and scale reach the model only through this rewrite, so a refused
+            // scale leaves the attachment as it was.
+            attachment.Rewrite(true, true);
 
             Envelope.BumpStateVersion();
             // The index entry echoes the requested value even when the attachment was matched by

@@ -385,6 +385,7 @@ namespace MstMcp.Model {
                         // properties are changed in place.
                         if (op == "set_props") {
                             ElementUtil.ApplyProperties(element, JsonUtil.GetDict(p, "properties"));
+                            element.ReplaceInModel(element);
                             updated.Add(id);
                             continue;
                         }
@@ -674,8 +675,8 @@ namespace MstMcp.Model {
         /// <summary>修改指定元素的属性，不改变几何坐标。</summary>
         public static Dictionary<string, object> SetProperties(Dictionary<string, object> p) {
             // Unlike Modify with set_props, there is no per-id catch: the first failing id throws
-            // out of the loop, elements already edited stay changed inside the closed undo group,
-            // and the version is not bumped.
+            // out of the loop, and elements already edited stay changed inside the closed undo
+            // group. The version is bumped either way.
             List<string> ids = JsonUtil.GetStringList(p, "elementIds");
             if (ids.Count == 0) {
                 throw new McpException("E_INVALID_ARGUMENT", "elementIds is required");
@@ -687,12 +688,13 @@ namespace MstMcp.Model {
                 foreach (string id in ids) {
                     Element element = ElementUtil.GetElement(id);
                     ElementUtil.ApplyProperties(element, props);
+                    element.ReplaceInModel(element);
                     updated.Add(id);
                 }
             } finally {
                 Session.Instance.EndUndoGroup();
+                Envelope.BumpStateVersion();
             }
-            Envelope.BumpStateVersion();
             return Envelope.Ok(new Dictionary<string, object> { ["updated"] = updated });
         }
         #endregion

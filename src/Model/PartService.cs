@@ -669,6 +669,7 @@ namespace MstMcp.Model
                                 var matrix = DMatrix3d.Scale(sx, sy, sz);
                                 cell.ApplyTransform(new TransformInfo(
                                     DTransform3d.FromMatrixAndFixedPoint(matrix, fixOrigin)));
+                                cell.ReplaceInModel(cell);
                             }
                             inst["recipeScale"] = factors;
                             inst["bbox"] = ComputeInstanceBbox(
@@ -690,6 +691,9 @@ namespace MstMcp.Model
                             "invalidate parametric instance: " + ex.Message);
                     }
                 }
+                // The refreshed recipeScale and bbox records are saved, so a later edit after a
+                // restart works from the factors applied last.
+                Save();
                 Envelope.BumpStateVersion();
                 return Envelope.Ok(new Dictionary<string, object>
                 {
@@ -1014,6 +1018,9 @@ namespace MstMcp.Model
             // the change from them. The value is null when the part has no recipe.
             double[] recipeScale = ApplyRecipeScale(
                 instance, part, setName, originUor);
+            // The rotation, scale and recipe scale above change the placed element only in memory;
+            // this writes them to the model.
+            instance.ReplaceInModel(instance);
 
             try
             {
@@ -1625,15 +1632,16 @@ namespace MstMcp.Model
         }
 
         /// <summary>
-        /// Returns the factor passed with a value of the given type. Distance and Area both use
-        /// 1000 divided by the given ratio: a ratio of 1000 gives 1.0 and a ratio of 1 gives 1000.
-        /// Angle uses 180/π, the degrees-per-radian factor. Every other type uses 1.
+        /// Returns the factor passed with a value of the given type. Distance uses 1000 divided by
+        /// the given ratio: a ratio of 1000 gives 1.0 and a ratio of 1 gives 1000. Area uses the
+        /// square of that factor. Angle uses 180/π, the degrees-per-radian factor. Every other
+        /// type uses 1.
         /// </summary>
         private static double UnitFactor(ParameterType type, double masterPerMeter)
         {
             if (type == ParameterType.Distance) return 1000.0 / masterPerMeter;
             if (type == ParameterType.Angle) return 180.0 / Math.PI;
-            if (type == ParameterType.Area) return 1000.0 / masterPerMeter;
+            if (type == ParameterType.Area) return 1000.0 / masterPerMeter * (1000.0 / masterPerMeter);
             return 1.0;
         }
 

@@ -410,7 +410,7 @@ namespace Bentley.DgnPlatformNET
 
         public bool Apply(Element element)
         {
-            element.Touch();
+            element.Detach();
             ElementRecord rec = element.Record;
             if (m_color.HasValue) rec.Color = m_color.Value;
             if (m_weight.HasValue) rec.Weight = m_weight.Value;
@@ -579,16 +579,20 @@ namespace Bentley.DgnPlatformNET
         public void SetApplyFrontBackClip(bool value) { }
     }
 
-    /// <summary>A model of the same file shown in another model at an origin and scale.</summary>
+    /// <summary>
+    /// A model of the same file shown in another model at an origin and scale. As in the host, a
+    /// change to a written attachment alters the handle's own copy until Rewrite writes it back.
+    /// </summary>
     public sealed class DgnAttachment
     {
         private readonly DgnModel m_parent;
-        internal readonly AttachmentData Data;
+        internal AttachmentData Data;
 
         internal DgnAttachment(DgnModel parent, AttachmentData data) { m_parent = parent; Data = data; }
 
-        private bool Stored { get { return m_parent.Data.Attachments.Contains(Data); } }
-        private void Change() { if (Stored) m_parent.File.Touch(); }
+        private int StoredIndex { get { return Data.Id == 0 ? -1 : m_parent.Data.Attachments.FindIndex(a => a.Id == Data.Id); } }
+        private bool Stored { get { return StoredIndex >= 0; } }
+        private void Change() { if (Stored) Data = Serial.Clone(Data); }
 
         public StatusInt ApplyNamedView(string name, double scale, double unused, ApplyViewClipOptions options, bool unused2, StandardView standard)
         {
@@ -639,7 +643,17 @@ namespace Bentley.DgnPlatformNET
             return StatusInt.Success;
         }
 
-        public StatusInt Rewrite(bool unused, bool unused2) { return Stored ? StatusInt.Success : StatusInt.Error; }
+        public StatusInt Rewrite(bool unused, bool unused2)
+        {
+            int index = StoredIndex;
+            if (index < 0) return StatusInt.Error;
+            if (m_parent.Data.Attachments[index] != Data)
+            {
+                m_parent.File.Touch();
+                m_parent.Data.Attachments[index] = Serial.Clone(Data);
+            }
+            return StatusInt.Success;
+        }
         public DgnModel GetDgnModel() { return m_parent.File.ModelByName(Data.ModelName); }
         public ElementId GetElementId() { return ElementId.Of(Data.Id); }
         public void SetMasterOrigin(DPoint3d origin) { Change(); Data.MasterOrigin = origin; }

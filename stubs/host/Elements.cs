@@ -2,8 +2,8 @@
  * Plain stand-in for the CAD host: the element types of its API (Bentley.DgnPlatformNET.Elements)
  * that the add-in calls, written from those calls. An element is a handle on an element record.
  * A new element holds its own record until AddToModel stores it; an element read from a model is
- * a live handle on the stored record, so ApplyTransform or a property change alters the stored
- * element and ReplaceInModel, Rewrite or AddToModel only write it back.
+ * a handle on the stored record. As in the host, ApplyTransform or a property change on a stored
+ * element alters the handle's own copy, and ReplaceInModel or AddToModel writes it back.
  */
 using System;
 using System.Collections;
@@ -18,7 +18,7 @@ namespace Bentley.DgnPlatformNET.Elements
     public class Element
     {
         internal readonly DgnModel Model;
-        internal readonly ElementRecord Record;
+        internal ElementRecord Record;
 
         internal Element(DgnModel model = null, ElementRecord record = null) { Model = model; Record = record; }
 
@@ -50,10 +50,15 @@ namespace Bentley.DgnPlatformNET.Elements
             }
         }
 
-        internal bool IsStored { get { return Record.Id != 0 && Model.File.Data.Model(Model.Id) != null && Model.Data.Elements.Contains(Record); } }
+        /// <summary>The index of the stored record with this element's id; -1 when it is not stored.</summary>
+        private int StoredIndex { get { return Record.Id == 0 || Model.File.Data.Model(Model.Id) == null ? -1 : Model.Data.Elements.FindIndex(r => r.Id == Record.Id); } }
+        internal bool IsStored { get { return StoredIndex >= 0; } }
 
         /// <summary>Marks the undo step before a stored element changes.</summary>
         internal void Touch() { if (IsStored) Model.File.Touch(); }
+
+        /// <summary>Before an edit: a stored element's handle takes its own copy of the record.</summary>
+        internal void Detach() { if (Model != null && IsStored) Record = Serial.Clone(Record); }
 
         public ElementId ElementId { get { return ElementId.Of(Record.Id); } }
         public LevelId LevelId { get { return new LevelId { Value = Record.Level }; } }
@@ -109,7 +114,7 @@ namespace Bentley.DgnPlatformNET.Elements
         /// <summary>Stores a new element under a new id; a stored element is written back as it is.</summary>
         public StatusInt AddToModel()
         {
-            if (IsStored) return StatusInt.Success;
+            if (IsStored) return ReplaceInModel(this);
             if (Model.Data.ReadOnly) return StatusInt.Error;
             Model.File.Touch();
             Record.Id = Model.File.NewId();
@@ -122,30 +127,32 @@ namespace Bentley.DgnPlatformNET.Elements
 
         public StatusInt ReplaceInModel(Element original)
         {
-            if (!original.IsStored) return StatusInt.Error;
-            original.Touch();
-            if (original.Record != Record)
+            int index = original.StoredIndex;
+            if (index < 0) return StatusInt.Error;
+            List<ElementRecord> list = original.Model.Data.Elements;
+            if (list[index] != Record)
             {
+                original.Model.File.Touch();
                 ElementRecord copy = Serial.Clone(Record);
                 copy.Id = original.Record.Id;
-                List<ElementRecord> list = original.Model.Data.Elements;
-                list[list.IndexOf(original.Record)] = copy;
+                list[index] = copy;
             }
             return StatusInt.Success;
         }
 
         public StatusInt DeleteFromModel()
         {
-            if (!IsStored) return StatusInt.Error;
+            int index = StoredIndex;
+            if (index < 0) return StatusInt.Error;
             Touch();
-            Model.Data.Elements.Remove(Record);
+            Model.Data.Elements.RemoveAt(index);
             Record.Deleted = true;
             return StatusInt.Success;
         }
 
         public StatusInt ApplyTransform(TransformInfo transform)
         {
-            Touch();
+            Detach();
             Records.Transform(Record, transform.Transform);
             return StatusInt.Success;
         }

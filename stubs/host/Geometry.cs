@@ -124,6 +124,8 @@ namespace Bentley.GeometryNET
             return new DTransform3d { Matrix = a.Matrix.Times(b.Matrix), Translation = Vec.Add(t, a.Translation) };
         }
 
+        public DPoint3d Multiply(DPoint3d p) { return Apply(p); }
+
         internal DPoint3d Apply(DPoint3d p)
         {
             DVector3d v = Matrix.Apply(new DVector3d(p.X, p.Y, p.Z));
