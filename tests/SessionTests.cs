@@ -30,7 +30,10 @@ namespace MstMcp.Tests
         public void PingAnswersPong()
         {
             using (var client = m_host.Connect())
+            {
                 Assert.Equal(true, client.Ok("session.ping")["pong"]);
+                Assert.Equal(7, client.SendLine("{\"jsonrpc\":\"2.0\",\"id\":7,\"method\":\"session.ping\"}")["id"]);
+            }
         }
 
         [Fact]
@@ -61,10 +64,14 @@ namespace MstMcp.Tests
         [Fact]
         public void StopAndStartKeyinsCloseAndReopenTheBridge()
         {
-            m_host.Keyin("MST_MCP STOP");
-            Assert.True(HostProcess.WaitUntil(() => !m_host.CanConnect(), 10000), "bridge still open after STOP");
-            m_host.Keyin("mst_mcp   start");
-            Assert.True(HostProcess.WaitUntil(m_host.CanConnect, 10000), "bridge not reopened after START");
+            using (var connected = m_host.Connect())
+            {
+                m_host.Keyin("MST_MCP STOP");
+                Assert.True(HostProcess.WaitUntil(() => !m_host.CanConnect(), 10000), "bridge still open after STOP");
+                m_host.Keyin("mst_mcp   start");
+                Assert.True(HostProcess.WaitUntil(m_host.CanConnect, 10000), "bridge not reopened after START");
+                Assert.Null(connected.SendLine("{\"id\":\"9\",\"method\":\"session.ping\"}"));
+            }
             using (var client = m_host.Connect())
                 Assert.Equal(true, client.Ok("health.check")["bridgeRunning"]);
         }

@@ -1,11 +1,11 @@
 /*
  * Accepts loopback TCP connections on a background thread and hands each client to a thread-pool
  * worker. The worker reads one JSON-RPC request per line and writes one response line back. Start
- * stores the pump and token and opens the listener, and Stop closes it; the accept loop ends when
- * the closed listener throws. On each connection the first request must be session.hello with the
- * stored token. After that every method goes to Dispatcher.Execute through MainThreadPump.Invoke,
- * so commands from all clients are serialized on the UI thread, and every failure becomes an error
- * envelope with a code, detail and state.
+ * stores the pump and token and opens the listener, and Stop closes it and the open connections;
+ * the accept loop ends when the closed listener throws. On each connection the first request must
+ * be session.hello with the stored token. After that every method goes to Dispatcher.Execute
+ * through MainThreadPump.Invoke, so commands from all clients are serialized on the UI thread, and
+ * every failure becomes an error envelope with a code, detail and state.
  */
 using System;
 using System.Collections.Generic;
@@ -44,6 +44,8 @@ namespace MstMcp.Bridge
         /// Loaded once per Start, so a changed token takes effect only after Stop and Start.
         /// </summary>
         private static string s_token;
+        /// <summary>The connected clients, closed by Stop.</summary>
+        private static readonly List<TcpClient> s_clients = new List<TcpClient>();
 
         public static bool IsRunning { get { return s_running; } }
 
@@ -80,6 +82,10 @@ namespace MstMcp.Bridge
                 s_running = false;
                 try { if (s_listener != null) s_listener.Stop(); } catch { }
                 s_listener = null;
+                // Open connections end too, so no client keeps running commands on a stopped
+                // bridge; clients connect again after the next Start.
+                foreach (TcpClient client in s_clients) { try { client.Close(); } catch { } }
+                s_clients.Clear();
                 AddinLog.Info("Bridge stopped");
             }
         }
@@ -109,6 +115,12 @@ namespace MstMcp.Bridge
                     continue;
                 }
 
+                lock (s_lock)
+                {
+                    // A client accepted while Stop runs is closed instead of served.
+                    if (!s_running) { client.Close(); break; }
+                    s_clients.Add(client);
+                }
                 // Each client runs on a pool thread, so an idle or slow client cannot hold up
                 // accepting others.
                 ThreadPool.QueueUserWorkItem(delegate(object state) { HandleClient((TcpClient)state); }, client);
@@ -156,9 +168,10 @@ namespace MstMcp.Bridge
                             continue;
                         }
 
-                        // The id is read as a string and echoed unchanged in the reply; a missing
-                        // id is echoed as null.
-                        var id = JsonUtil.GetString(request, "id", null);
+                        // The id, string or number, is echoed unchanged in the reply; a missing id
+                        // is echoed as null.
+                        object id;
+                        request.TryGetValue("id", out id);
                         var method = JsonUtil.GetString(request, "method", "");
                         var prms = JsonUtil.GetDict(request, "params");
 
@@ -229,6 +242,7 @@ namespace MstMcp.Bridge
                 // only this client and are logged with its endpoint.
                 AddinLog.Error("Client " + remote + " failed: " + ex.Message);
             }
+            finally { lock (s_lock) s_clients.Remove(client); }
         }
 
         private static McpException ToMcpException(Exception ex)
@@ -242,7 +256,7 @@ namespace MstMcp.Bridge
         /// <summary>
         /// The result is serialized exactly as the dispatcher or BuildHello returned it.
         /// </summary>
-        private static void WriteResult(StreamWriter writer, string id, object result)
+        private static void WriteResult(StreamWriter writer, object id, object result)
         {
             var envelope = new Dictionary<string, object>();
             envelope["jsonrpc"] = "2.0";
@@ -251,7 +265,7 @@ namespace MstMcp.Bridge
             writer.WriteLine(JsonUtil.Serialize(envelope));
         }
 
-        private static void WriteError(StreamWriter writer, string id, McpException ex)
+        private static void WriteError(StreamWriter writer, object id, McpException ex)
         {
             var data = new Dictionary<string, object>();
             data["code"] = ex.Code;
