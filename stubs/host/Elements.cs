@@ -58,7 +58,7 @@ namespace Bentley.DgnPlatformNET.Elements
         internal void Touch() { if (IsStored) Model.File.Touch(); }
 
         /// <summary>Before an edit: a stored element's handle takes its own copy of the record.</summary>
-        internal void Detach() { if (Model != null && IsStored) Record = Serial.Clone(Record); }
+        internal void Detach() { if (IsStored) Record = Serial.Clone(Record); }
 
         public ElementId ElementId { get { return ElementId.Of(Record.Id); } }
         public LevelId LevelId { get { return new LevelId { Value = Record.Level }; } }
@@ -144,9 +144,10 @@ namespace Bentley.DgnPlatformNET.Elements
         {
             int index = StoredIndex;
             if (index < 0) return StatusInt.Error;
-            Touch();
+            ElementRecord stored = Model.Data.Elements[index];
+            Model.File.Touch();
             Model.Data.Elements.RemoveAt(index);
-            Record.Deleted = true;
+            stored.Deleted = Record.Deleted = true;
             return StatusInt.Success;
         }
 
