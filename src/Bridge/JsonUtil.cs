@@ -30,8 +30,7 @@ namespace MstMcp.Bridge
         {
             // JavaScriptSerializer yields a dictionary for a JSON object and an array for a JSON
             // array, so a top-level array or scalar is rejected here.
-            object o = s_serializer.DeserializeObject(json);
-            Dictionary<string, object> d = o as Dictionary<string, object>;
+            Dictionary<string, object> d = s_serializer.DeserializeObject(json) as Dictionary<string, object>;
             if (d == null) throw new McpException("E_PROTOCOL", "JSON object expected");
             return d;
         }
@@ -160,7 +159,7 @@ namespace MstMcp.Bridge
         {
             List<DPoint3d> result = new List<DPoint3d>();
             System.Collections.IEnumerable enumerable = value as System.Collections.IEnumerable;
-            if (!(value is System.Collections.IEnumerable) || value is string) throw new McpException("E_INVALID_ARGUMENT", "point array expected");
+            if (enumerable == null || value is string) throw new McpException("E_INVALID_ARGUMENT", "point array expected");
             // Each item must itself be a number array of at least two values.
             foreach (object item in enumerable) result.Add(ToPoint(item));
             return result;
@@ -170,7 +169,7 @@ namespace MstMcp.Bridge
         {
             List<double> result = new List<double>();
             System.Collections.IEnumerable enumerable = value as System.Collections.IEnumerable;
-            if (!(value is System.Collections.IEnumerable) || value is string) throw new McpException("E_INVALID_ARGUMENT", "number array expected");
+            if (enumerable == null || value is string) throw new McpException("E_INVALID_ARGUMENT", "number array expected");
             foreach (object item in enumerable)
             {
                 try { result.Add(Convert.ToDouble(item, CultureInfo.InvariantCulture)); }

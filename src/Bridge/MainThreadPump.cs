@@ -64,12 +64,12 @@ namespace MstMcp.Bridge
             {
                 // The closure stores either result or error and always sets the event, so the
                 // waiting thread wakes whether the action returned or threw.
-                m_control.BeginInvoke((Delegate)(new Action(delegate
+                m_control.BeginInvoke(new Action(delegate
                 {
                     try { result = action(); }
                     catch (Exception ex) { error = ex; }
                     finally { done.Set(); }
-                })));
+                }));
 
                 // On timeout the posted delegate is not withdrawn and can still run later on the
                 // UI thread, which is why callers treat a timeout as possibly executed.

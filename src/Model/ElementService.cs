@@ -203,8 +203,7 @@ namespace MstMcp.Model {
 
             // The handler is called without a template element; any result that is not a
             // TextElement is reported as E_INTERNAL.
-            Element el = TextHandlerBase.CreateElement(null, block);
-            TextElement textElement = el as TextElement;
+            TextElement textElement = TextHandlerBase.CreateElement(null, block) as TextElement;
             if (textElement == null) {
                 throw new McpException("E_INTERNAL", "failed to create text element");
             }

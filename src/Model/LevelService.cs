@@ -16,7 +16,7 @@ namespace MstMcp.Model
                 var d = new Dictionary<string, object>();
                 d["name"] = lh.Name;
                 d["id"] = lh.LevelId.ToString();
-                d["color"] = lh.GetByLevelColor() == null ? (object)0u : lh.GetByLevelColor().Color;
+                d["color"] = lh.GetByLevelColor() == null ? 0u : lh.GetByLevelColor().Color;
                 d["weight"] = lh.ByLevelWeight;
                 d["display"] = lh.Display;
                 d["frozen"] = lh.Frozen;
@@ -53,7 +53,7 @@ namespace MstMcp.Model
         {
             string name = JsonUtil.GetString(p, "name", "");
             if (string.IsNullOrWhiteSpace(name)) { throw new McpException("E_INVALID_ARGUMENT", "level name is required"); }
-            var lh = ElementUtil.GetLevelHandle(name); // validates existence
+            ElementUtil.GetLevelHandle(name); // validates existence
             Bentley.MstnPlatformNET.Session.Instance.Keyin("LEVEL ACTIVE " + ElementUtil.Quote(name));
             return Envelope.Ok(new Dictionary<string, object> { { "level", name }, { "note", "active level set via key-in; verify with element creation if needed" } });
         }

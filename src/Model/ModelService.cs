@@ -38,8 +38,8 @@ namespace MstMcp.Model
                     var d = new Dictionary<string, object>();
                     d["name"] = name;
                     d["id"] = dm == null ? null : dm.GetModelId().ToString();
-                    d["is3d"] = dm != null ? (object)dm.Is3d : (object)mr.Is3D;
-                    d["type"] = info != null ? (object)info.ModelType.ToString() : (object)mr.Type.ToString();
+                    d["is3d"] = dm != null ? dm.Is3d : mr.Is3D;
+                    d["type"] = info != null ? info.ModelType.ToString() : mr.Type.ToString();
                     d["active"] = string.Equals(name, activeName, StringComparison.OrdinalIgnoreCase);
                     d["loaded"] = dm != null;
                     arr.Add(d);

@@ -756,14 +756,7 @@ namespace MstMcp.Model
             var sourceElements = new List<Element>();
             foreach (string id in sourceIds)
             {
-                try
-                {
-                    sourceElements.Add(ElementUtil.GetElement(id));
-                }
-                catch (McpException)
-                {
-                    throw;
-                }
+                sourceElements.Add(ElementUtil.GetElement(id));
             }
             // Unlike cell mode, parametric mode never falls back to all elements of the active
             // model, so element ids are required.
