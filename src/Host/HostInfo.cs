@@ -7,6 +7,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using MstMcp.Config;
 
 namespace MstMcp.Host
 {
@@ -77,7 +78,7 @@ namespace MstMcp.Host
             {
                 { "product", ProductName },
                 { "productVersion", ProductVersion },
-                { "addinVersion", "1.2.0" },
+                { "addinVersion", AddinConfig.Version },
                 { "processPath", ProcessPath },
                 { "clrVersion", ClrVersion },
                 { "api", api },
