@@ -398,11 +398,11 @@ namespace MstMcp.Model
             else if (useInstanceOrigin)
             {
                 List<double> origin = new List<double>();
-                object oo;
+                object storedOrigin;
                 // The stored origin is converted with Units.MmToUor, so it is treated as
                 // millimetres. An unreadable origin, or one with fewer than two values, becomes
                 // (0, 0, 0), and a missing z becomes 0.
-                if (instance.TryGetValue("origin", out oo)) { try { origin = JsonUtil.ToDoubleList(oo); } catch { } }
+                if (instance.TryGetValue("origin", out storedOrigin)) { try { origin = JsonUtil.ToDoubleList(storedOrigin); } catch { } }
                 if (origin.Count < 2) origin = new List<double> { 0, 0, 0 };
                 double z = origin.Count > 2 ? origin[2] : 0;
                 center = new DPoint3d(Units.MmToUor(origin[0]), Units.MmToUor(origin[1]), Units.MmToUor(z));
@@ -430,8 +430,8 @@ namespace MstMcp.Model
             // translation, then rotation, then scale. An origin with fewer than three values is
             // reset to zeros first.
             List<double> origin = new List<double>();
-            object oo;
-            if (instance.TryGetValue("origin", out oo)) { try { origin = JsonUtil.ToDoubleList(oo); } catch { } }
+            object storedOrigin;
+            if (instance.TryGetValue("origin", out storedOrigin)) { try { origin = JsonUtil.ToDoubleList(storedOrigin); } catch { } }
             if (origin.Count < 3) origin = new List<double> { 0, 0, 0 };
             // The stored origin moves by the translation. For example, origin [100, 0, 0] moved by
             // [10, 5] becomes [110, 5, 0].

@@ -300,8 +300,8 @@ namespace MstMcp.Model
             // 1.0, treating the master unit as a metre. Traced: with master units in metres the
             // ratio is 1 and mmToMaster is 0.001, so 25 becomes 0.025. With master units in
             // millimetres the ratio is 0.001 and mmToMaster is 1, so 25 stays 25.
-            double uorPerM = mi.UorPerMeter <= 0 ? 1.0 : mi.UorPerMaster / mi.UorPerMeter;
-            double mmToMaster = 1.0 / (1000.0 * uorPerM);
+            double metersPerMaster = mi.UorPerMeter <= 0 ? 1.0 : mi.UorPerMaster / mi.UorPerMeter;
+            double mmToMaster = 1.0 / (1000.0 * metersPerMaster);
             // Areas scale by the square, so 100 mm2 with metre master units gives 100 × 0.001 ×
             // 0.001 = 0.0001.
             if (type == ParameterType.Area)
@@ -326,10 +326,10 @@ namespace MstMcp.Model
             // This is UOR per millimetre, with no guard against a zero UorPerMeter. Traced:
             // UorPerMeter 10000 gives 10, so 25 mm becomes 250 UOR and 100 mm2 becomes 100 × 10 ×
             // 10 = 10000.
-            double mToUor = model.GetModelInfo().UorPerMeter / 1000.0;
+            double uorPerMm = model.GetModelInfo().UorPerMeter / 1000.0;
             if (type == Constraint2dType.Area)
-                return value * mToUor * mToUor;
-            return value * mToUor;
+                return value * uorPerMm * uorPerMm;
+            return value * uorPerMm;
         }
 
         /// <summary>

@@ -453,7 +453,7 @@ namespace MstMcp.Model {
             DVector3d normal = JsonUtil.GetVector(plane, "normal");
             // The origin is converted to master units because the interop Mirror3d call takes
             // master-unit points.
-            Bentley.Interop.MicroStationDGN.Point3d bimOrigin = MakeBimPoint(
+            Bentley.Interop.MicroStationDGN.Point3d interopOrigin = MakeInteropPoint(
                 Units.UorToMaster(origin.X), Units.UorToMaster(origin.Y), Units.UorToMaster(origin.Z));
             DVector3d axis1;
             // axis1 is perpendicular to the normal: in XY it is the normal turned 90 degrees. Once
@@ -473,10 +473,10 @@ namespace MstMcp.Model {
             // With normal (1,0,0), axis1 is (0,1,0) and axis2 is (0,0,1), so origin, point1 and
             // point2 span the YZ plane through the origin; with normal (0,0,1), axis2 is (-1,0,0)
             // and the points span a horizontal plane.
-            Bentley.Interop.MicroStationDGN.Point3d bimPoint1 = MakeBimPoint(
-                bimOrigin.X + axis1.X, bimOrigin.Y + axis1.Y, bimOrigin.Z + axis1.Z);
-            Bentley.Interop.MicroStationDGN.Point3d bimPoint2 = MakeBimPoint(
-                bimOrigin.X + axis2.X, bimOrigin.Y + axis2.Y, bimOrigin.Z + axis2.Z);
+            Bentley.Interop.MicroStationDGN.Point3d interopPoint1 = MakeInteropPoint(
+                interopOrigin.X + axis1.X, interopOrigin.Y + axis1.Y, interopOrigin.Z + axis1.Z);
+            Bentley.Interop.MicroStationDGN.Point3d interopPoint2 = MakeInteropPoint(
+                interopOrigin.X + axis2.X, interopOrigin.Y + axis2.Y, interopOrigin.Z + axis2.Z);
 
             List<string> created = new List<string>();
             List<string> updated = new List<string>();
@@ -500,7 +500,7 @@ namespace MstMcp.Model {
                                 }
                                 // Mirror3d edits the interop element in memory, and Rewrite then
                                 // writes that change back to the model.
-                                copyInterop.Mirror3d(ref bimOrigin, ref bimPoint1, ref bimPoint2);
+                                copyInterop.Mirror3d(ref interopOrigin, ref interopPoint1, ref interopPoint2);
                                 copyInterop.Rewrite();
                                 created.Add(copied.ElementId.ToString());
                             }
@@ -509,7 +509,7 @@ namespace MstMcp.Model {
                             if (interop == null) {
                                 throw new McpException("E_INTERNAL", "interop element not found");
                             }
-                            interop.Mirror3d(ref bimOrigin, ref bimPoint1, ref bimPoint2);
+                            interop.Mirror3d(ref interopOrigin, ref interopPoint1, ref interopPoint2);
                             interop.Rewrite();
                             updated.Add(id);
                         }
@@ -540,7 +540,7 @@ namespace MstMcp.Model {
         /// Builds an interop Point3d from three coordinates, because the interop API takes its own
         /// point struct.
         /// </summary>
-        private static Bentley.Interop.MicroStationDGN.Point3d MakeBimPoint(double x, double y, double z) {
+        private static Bentley.Interop.MicroStationDGN.Point3d MakeInteropPoint(double x, double y, double z) {
             return new Bentley.Interop.MicroStationDGN.Point3d { X = x, Y = y, Z = z };
         }
 

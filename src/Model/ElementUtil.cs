@@ -106,7 +106,7 @@ namespace MstMcp.Model
     /// <summary>Resolution of elements and levels, plus generic property plumbing.</summary>
     public static class ElementUtil
     {
-        /// <summary>Resolves an element by hex element id in the active model (throws E_ELEMENT_NOT_FOUND).</summary>
+        /// <summary>Resolves an element by decimal element id in the active model (throws E_ELEMENT_NOT_FOUND).</summary>
         public static Element GetElement(string elementId)
         {
             DgnModel model = SessionService.GetActiveModel();

@@ -1575,7 +1575,7 @@ namespace MstMcp.Model
         {
             // The ratio is UorPerMeter / UorPerMaster, or 1.0 when UorPerMaster is not positive.
             // UnitFactor turns it into the per-type conversion factor.
-            double masterPerUor = sourceInfo.UorPerMaster > 0
+            double masterPerMeter = sourceInfo.UorPerMaster > 0
                 ? sourceInfo.UorPerMeter / sourceInfo.UorPerMaster : 1.0;
 
             foreach (ParameterSpec spec in specs)
@@ -1604,7 +1604,7 @@ namespace MstMcp.Model
                 {
                     text = DefaultParameterString(spec);
                 }
-                double factor = UnitFactor(spec.Type, masterPerUor);
+                double factor = UnitFactor(spec.Type, masterPerMeter);
                 var one = new Dictionary<string, string>();
                 one[spec.Label] = text;
                 AddinLog.Info("set param label=" + spec.Label + " value=" + text +
@@ -1792,9 +1792,9 @@ namespace MstMcp.Model
                     return ParameterType.Custom;
                 default:
                     if (value is bool) return ParameterType.Boolean;
-                    string text2 = value == null ? "" : Convert.ToString(value, CultureInfo.InvariantCulture);
+                    string valueText = value == null ? "" : Convert.ToString(value, CultureInfo.InvariantCulture);
                     double ignored;
-                    bool numeric = double.TryParse(text2,
+                    bool numeric = double.TryParse(valueText,
                         System.Globalization.NumberStyles.Float,
                         CultureInfo.InvariantCulture, out ignored);
                     if (value is string && !numeric) return ParameterType.String;
