@@ -42,7 +42,7 @@ namespace MstMcp
             {
                 AddinConfig.EnsureDirectories();
                 AddinLog.Info("MST_MCP AddIn Run managed=" + Thread.CurrentThread.ManagedThreadId
-                    + " native=" + MstMcp.Bridge.NativeMethods.GetCurrentThreadId()
+                    + " native=" + NativeMethods.GetCurrentThreadId()
                     + " mainWindow=" + System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle);
             }
             catch (Exception ex)

@@ -17,7 +17,6 @@ using Bentley.GeometryNET;
 using Bentley.MstnPlatformNET;
 using MstMcp.Bridge;
 using MstMcp.Logging;
-using MstMcp.Model;
 
 namespace MstMcp.Model
 {
@@ -32,7 +31,7 @@ namespace MstMcp.Model
         /// width_mm and height_mm are all given, the window area is changed first so that the saved
         /// view covers that rectangle.
         /// </summary>
-        public static System.Collections.Generic.Dictionary<string, object> CreateNamedView(System.Collections.Generic.Dictionary<string, object> p)
+        public static Dictionary<string, object> CreateNamedView(Dictionary<string, object> p)
         {
             string name = JsonUtil.GetString(p, "name", "");
             if (string.IsNullOrWhiteSpace(name))
@@ -42,7 +41,7 @@ namespace MstMcp.Model
             // information belongs to the requested model rather than the previous one.
             string targetModel = JsonUtil.GetString(p, "model", null);
             if (!string.IsNullOrWhiteSpace(targetModel))
-                ModelService.SetActive(new System.Collections.Generic.Dictionary<string, object> { { "model", targetModel } });
+                ModelService.SetActive(new Dictionary<string, object> { { "model", targetModel } });
 
             // All three keys must be present for the area to be set. If only some are given, they
             // are ignored and the viewport is captured as it stands.
@@ -74,7 +73,7 @@ namespace MstMcp.Model
             Envelope.BumpStateVersion();
 
             // The model entry echoes the requested name, which is null when no model was given.
-            return Envelope.Ok(new System.Collections.Generic.Dictionary<string, object>
+            return Envelope.Ok(new Dictionary<string, object>
             {
                 { "name", name },
                 { "model", targetModel },
@@ -87,7 +86,7 @@ namespace MstMcp.Model
         /// size in millimetres. Coordinates are converted to master units through the active
         /// model's UOR ratios.
         /// </summary>
-        private static void SetActiveViewArea(System.Collections.Generic.List<double> centerMm, double widthMm, double heightMm)
+        private static void SetActiveViewArea(List<double> centerMm, double widthMm, double heightMm)
         {
             // Rejects a center with fewer than two coordinates and any width or height that is
             // zero or negative, before any view is touched.
@@ -136,7 +135,7 @@ namespace MstMcp.Model
         /// showing either a named view or a standard view at the given scale. The attachment is
         /// then positioned at the origin according to the anchor.
         /// </summary>
-        public static System.Collections.Generic.Dictionary<string, object> CreateModel(System.Collections.Generic.Dictionary<string, object> p)
+        public static Dictionary<string, object> CreateModel(Dictionary<string, object> p)
         {
             string name = JsonUtil.GetString(p, "name", "");
             string sourceModel = JsonUtil.GetString(p, "sourceModel", "");
@@ -209,7 +208,7 @@ namespace MstMcp.Model
             // Runs only after every step has succeeded. Any earlier throw leaves the state version
             // unchanged, even though the model may already exist.
             Envelope.BumpStateVersion();
-            return Envelope.Ok(new System.Collections.Generic.Dictionary<string, object>
+            return Envelope.Ok(new Dictionary<string, object>
             {
                 { "model", name },
                 { "modelId", drawing.GetModelId().ToString() },
@@ -223,7 +222,7 @@ namespace MstMcp.Model
         /// border rectangle, and optionally adds a title text. Defaults are sheet 1, form A1, 841
         /// by 594 mm, and a 10 mm margin.
         /// </summary>
-        public static System.Collections.Generic.Dictionary<string, object> CreateSheet(System.Collections.Generic.Dictionary<string, object> p)
+        public static Dictionary<string, object> CreateSheet(Dictionary<string, object> p)
         {
             string name = JsonUtil.GetString(p, "name", "");
             // The number is cast to uint when stored in the definition, so only non-negative
@@ -296,7 +295,7 @@ namespace MstMcp.Model
             }
 
             Envelope.BumpStateVersion();
-            return Envelope.Ok(new System.Collections.Generic.Dictionary<string, object>
+            return Envelope.Ok(new Dictionary<string, object>
             {
                 { "model", name },
                 { "modelId", sheet.GetModelId().ToString() },
@@ -314,7 +313,7 @@ namespace MstMcp.Model
         /// view, defaults and positioning steps as CreateModel. It returns the new attachment's
         /// element id.
         /// </summary>
-        public static System.Collections.Generic.Dictionary<string, object> PlaceView(System.Collections.Generic.Dictionary<string, object> p)
+        public static Dictionary<string, object> PlaceView(Dictionary<string, object> p)
         {
             string targetModel = JsonUtil.GetString(p, "targetModel", "");
             string sourceModel = JsonUtil.GetString(p, "sourceModel", "");
@@ -369,7 +368,7 @@ namespace MstMcp.Model
             attachment.Rewrite(true, true);
 
             Envelope.BumpStateVersion();
-            return Envelope.Ok(new System.Collections.Generic.Dictionary<string, object>
+            return Envelope.Ok(new Dictionary<string, object>
             {
                 { "targetModel", targetModel },
                 { "sourceModel", sourceModel },
@@ -381,7 +380,7 @@ namespace MstMcp.Model
         /// Finds one attachment of the given or active model, either by logical name or by its
         /// position in enumeration order, then updates its master origin and stored scale.
         /// </summary>
-        public static System.Collections.Generic.Dictionary<string, object> MoveView(System.Collections.Generic.Dictionary<string, object> p)
+        public static Dictionary<string, object> MoveView(Dictionary<string, object> p)
         {
             string targetModel = JsonUtil.GetString(p, "model", null);
             DgnFile file = SessionService.GetActiveFile();
@@ -442,7 +441,7 @@ namespace MstMcp.Model
             Envelope.BumpStateVersion();
             // The index entry echoes the requested value even when the attachment was matched by
             // name.
-            return Envelope.Ok(new System.Collections.Generic.Dictionary<string, object>
+            return Envelope.Ok(new Dictionary<string, object>
             {
                 { "model", target.ModelName },
                 { "index", index },
@@ -456,10 +455,10 @@ namespace MstMcp.Model
         /// Lists the loaded Drawing and Sheet models of the active file. Sheet models also report
         /// their sheet definition fields; models that are not loaded are not enumerated.
         /// </summary>
-        public static System.Collections.Generic.Dictionary<string, object> List(System.Collections.Generic.Dictionary<string, object> p)
+        public static Dictionary<string, object> List(Dictionary<string, object> p)
         {
             DgnFile file = SessionService.GetActiveFile();
-            System.Collections.Generic.List<object> items = new System.Collections.Generic.List<object>();
+            List<object> items = new List<object>();
             foreach (DgnModel model in file.GetLoadedModelsCollection())
             {
                 ModelInfo info = model.GetModelInfo();
@@ -467,7 +466,7 @@ namespace MstMcp.Model
                 if (info.ModelType != DgnModelType.Drawing && info.ModelType != DgnModelType.Sheet)
                     continue;
 
-                System.Collections.Generic.Dictionary<string, object> item = new System.Collections.Generic.Dictionary<string, object>();
+                Dictionary<string, object> item = new Dictionary<string, object>();
                 item["model"] = model.ModelName;
                 item["modelId"] = model.GetModelId().ToString();
                 item["type"] = info.ModelType.ToString();
@@ -492,7 +491,7 @@ namespace MstMcp.Model
                 }
                 items.Add(item);
             }
-            return Envelope.Ok(new System.Collections.Generic.Dictionary<string, object>
+            return Envelope.Ok(new Dictionary<string, object>
             {
                 { "models", items },
                 { "total", items.Count }
@@ -503,7 +502,7 @@ namespace MstMcp.Model
         /// Updates only the sheet definition fields present in the request on an existing Sheet
         /// model, then stores the model info once.
         /// </summary>
-        public static System.Collections.Generic.Dictionary<string, object> SetSheet(System.Collections.Generic.Dictionary<string, object> p)
+        public static Dictionary<string, object> SetSheet(Dictionary<string, object> p)
         {
             string model = JsonUtil.GetString(p, "model", "");
             DgnModel target = FindModel(SessionService.GetActiveFile(), model);
@@ -544,7 +543,7 @@ namespace MstMcp.Model
             target.SetModelInfo(info);
 
             Envelope.BumpStateVersion();
-            return Envelope.Ok(new System.Collections.Generic.Dictionary<string, object>
+            return Envelope.Ok(new Dictionary<string, object>
             {
                 { "model", model },
                 { "sheetName", sheet.SheetName },
@@ -556,7 +555,7 @@ namespace MstMcp.Model
         /// Reports a model's type, unit ratios, element count, every attachment with its state and
         /// origins, and every named view of the file, whichever model they belong to.
         /// </summary>
-        public static System.Collections.Generic.Dictionary<string, object> Info(System.Collections.Generic.Dictionary<string, object> p)
+        public static Dictionary<string, object> Info(Dictionary<string, object> p)
         {
             string modelName = JsonUtil.GetString(p, "model", null);
             DgnFile file = SessionService.GetActiveFile();
@@ -570,7 +569,7 @@ namespace MstMcp.Model
             double uorPerMaster = info != null && info.UorPerMaster > 0 ? info.UorPerMaster : 1.0;
             double uorPerMeter = info != null && info.UorPerMeter > 0 ? info.UorPerMeter : 1.0;
 
-            System.Collections.Generic.Dictionary<string, object> result = new System.Collections.Generic.Dictionary<string, object>();
+            Dictionary<string, object> result = new Dictionary<string, object>();
             result["model"] = model.ModelName;
             result["modelId"] = model.GetModelId().ToString();
             result["type"] = info == null ? null : info.ModelType.ToString();
@@ -583,12 +582,12 @@ namespace MstMcp.Model
                 elementCount++;
             result["elementCount"] = elementCount;
 
-            System.Collections.Generic.List<object> attachments = new System.Collections.Generic.List<object>();
+            List<object> attachments = new List<object>();
             // Each attachment reports its raw UOR origins and a millimetre master origin. For
             // example, 5000 UOR at 10000 UOR per meter gives 500 mm.
             foreach (DgnAttachment attachment in model.GetDgnAttachments())
             {
-                System.Collections.Generic.Dictionary<string, object> item = new System.Collections.Generic.Dictionary<string, object>();
+                Dictionary<string, object> item = new Dictionary<string, object>();
                 item["elementId"] = attachment.GetElementId().ToString();
                 item["file"] = attachment.AttachFileName;
                 item["sourceModel"] = attachment.AttachModelName;
@@ -617,12 +616,12 @@ namespace MstMcp.Model
             result["attachments"] = attachments;
             result["attachmentCount"] = attachments.Count;
 
-            System.Collections.Generic.List<object> views = new System.Collections.Generic.List<object>();
+            List<object> views = new List<object>();
             // Named views come from the whole file, not only the chosen model. The rootModelId
             // entry tells which model each one belongs to.
             foreach (NamedView view in file.GetNamedViews())
             {
-                System.Collections.Generic.Dictionary<string, object> item = new System.Collections.Generic.Dictionary<string, object>();
+                Dictionary<string, object> item = new Dictionary<string, object>();
                 item["name"] = view.Name;
                 item["description"] = view.Description;
                 item["elementId"] = view.GetElementId().ToString();
@@ -653,7 +652,7 @@ namespace MstMcp.Model
         /// definition when one is available. The fence is cleared before printing, after success,
         /// and again in finally.
         /// </summary>
-        public static System.Collections.Generic.Dictionary<string, object> ExportPdf(System.Collections.Generic.Dictionary<string, object> p)
+        public static Dictionary<string, object> ExportPdf(Dictionary<string, object> p)
         {
             string modelName = JsonUtil.GetString(p, "model", null);
             string output = JsonUtil.GetString(p, "path", null);
@@ -781,8 +780,8 @@ namespace MstMcp.Model
                     // named paper.
                     if (sheetWidthMm > 0 && sheetHeightMm > 0)
                     {
-                        Bentley.GeometryNET.DPoint2d pageSize = new Bentley.GeometryNET.DPoint2d(sheetWidthMm, sheetHeightMm);
-                        Bentley.GeometryNET.DPoint2d offset = new Bentley.GeometryNET.DPoint2d(0, 0);
+                        DPoint2d pageSize = new DPoint2d(sheetWidthMm, sheetHeightMm);
+                        DPoint2d offset = new DPoint2d(0, 0);
                         selectedForm.Units = Bentley.MstnPlatformNET.Print.Units.Millimeters;
                         // Width equal to or above height selects landscape, so 841 by 594 mm
                         // prints landscape and a square page does too.
@@ -845,7 +844,7 @@ namespace MstMcp.Model
                     throw new McpException("E_PRINT_FAILED", "PDF publish failed for model " + model.ModelName);
 
                 Envelope.BumpStateVersion();
-                System.Collections.Generic.Dictionary<string, object> definition = new System.Collections.Generic.Dictionary<string, object>();
+                Dictionary<string, object> definition = new Dictionary<string, object>();
                 definition["masterModel"] = cadDefinition.MasterModelName;
                 definition["designAreaMode"] = cadDefinition.DesignAreaMode.ToString();
                 definition["viewIndex"] = cadDefinition.ViewIndex;
@@ -853,14 +852,14 @@ namespace MstMcp.Model
                 definition["scaleMU"] = cadDefinition.ScaleMU;
                 definition["scalePU"] = cadDefinition.ScalePU;
                 definition["fenceDefined"] = cadDefinition.IsFenceDefined;
-                Bentley.GeometryNET.DPoint2d formSize = cadDefinition.FormTotalSize;
-                Bentley.GeometryNET.DPoint2d printableSize = cadDefinition.FormPrintableSize;
+                DPoint2d formSize = cadDefinition.FormTotalSize;
+                DPoint2d printableSize = cadDefinition.FormPrintableSize;
                 definition["formTotalSize"] = new double[] { formSize.X, formSize.Y };
                 definition["formPrintableSize"] = new double[] { printableSize.X, printableSize.Y };
                 // The clean-up steps in finally also run on success, so the fence is cleared twice
                 // on that path.
                 FenceService.Clear();
-                return Envelope.Ok(new System.Collections.Generic.Dictionary<string, object> {
+                return Envelope.Ok(new Dictionary<string, object> {
                     { "model", model.ModelName },
                     { "path", outputPath },
                     { "sizeBytes", new FileInfo(outputPath).Length },

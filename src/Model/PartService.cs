@@ -1174,7 +1174,7 @@ namespace MstMcp.Model
                 if (!strMap.TryGetValue(label, out raw)) return 0;
                 double parsed;
                 return double.TryParse(raw,
-                    System.Globalization.NumberStyles.Float,
+                    NumberStyles.Float,
                     CultureInfo.InvariantCulture, out parsed)
                     ? parsed : 0;
             }
@@ -1737,7 +1737,7 @@ namespace MstMcp.Model
                 {
                     double b;
                     spec.NumericDefault = double.TryParse(text,
-                        System.Globalization.NumberStyles.Float,
+                        NumberStyles.Float,
                         CultureInfo.InvariantCulture, out b) &&
                         Math.Abs(b) > 1e-12 ? 1 : 0;
                 }
@@ -1746,7 +1746,7 @@ namespace MstMcp.Model
 
             double parsed;
             bool numeric = double.TryParse(text,
-                System.Globalization.NumberStyles.Float,
+                NumberStyles.Float,
                 CultureInfo.InvariantCulture, out parsed);
             if (spec.Type == ParameterType.String || (!numeric && spec.Type == ParameterType.Custom))
             {
@@ -1795,7 +1795,7 @@ namespace MstMcp.Model
                     string valueText = value == null ? "" : Convert.ToString(value, CultureInfo.InvariantCulture);
                     double ignored;
                     bool numeric = double.TryParse(valueText,
-                        System.Globalization.NumberStyles.Float,
+                        NumberStyles.Float,
                         CultureInfo.InvariantCulture, out ignored);
                     if (value is string && !numeric) return ParameterType.String;
                     return ParameterType.Distance;
@@ -2239,7 +2239,7 @@ namespace MstMcp.Model
         /// </summary>
         private static string SanitizeModelName(string name)
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             foreach (char ch in name)
             {
                 sb.Append(ModelInfo.IsNameCharValid(ch) ? ch : '_');

@@ -38,7 +38,7 @@ namespace MstMcp.Model
             DgnModel model = Session.Instance.GetActiveDgnModel();
             ModelInfo infoRef = model == null ? null : model.GetModelInfo();
             AddinLog.Info("GetSessionInfo managed=" + Thread.CurrentThread.ManagedThreadId
-                + " native=" + MstMcp.Bridge.NativeMethods.GetCurrentThreadId()
+                + " native=" + NativeMethods.GetCurrentThreadId()
                 + " file=" + (file == null ? "null" : file.GetFileName())
                 + " model=" + (model == null ? "null" : model.ModelName));
             var data = new Dictionary<string, object>();

@@ -10,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using Bentley.DgnPlatformNET;
 using Bentley.DgnPlatformNET.Elements;
+using Bentley.GeometryNET;
 using MstMcp.Bridge;
 using MstMcp.Logging;
 
@@ -95,12 +96,12 @@ namespace MstMcp.Model
         }
         private static Element CreateBox(DgnModel model, BoxRange box)
         {
-            Bentley.GeometryNET.DPoint3d origin = new Bentley.GeometryNET.DPoint3d(box.X0, box.Y0, box.Z0);
-            Bentley.GeometryNET.DPoint3d top = new Bentley.GeometryNET.DPoint3d(box.X0, box.Y0, box.Z1);
+            DPoint3d origin = new DPoint3d(box.X0, box.Y0, box.Z0);
+            DPoint3d top = new DPoint3d(box.X0, box.Y0, box.Z1);
             // The box rises from Z0 to Z1 with equal base and top sizes taken from the X and Y
             // extents, in the range's units; the final true requests a capped box.
-            Bentley.GeometryNET.DgnBoxDetail detail = new Bentley.GeometryNET.DgnBoxDetail(origin, top, new Bentley.GeometryNET.DVector3d(1, 0, 0), new Bentley.GeometryNET.DVector3d(0, 1, 0), box.X1 - box.X0, box.Y1 - box.Y0, box.X1 - box.X0, box.Y1 - box.Y0, true);
-            Bentley.GeometryNET.SolidPrimitive primitive = Bentley.GeometryNET.SolidPrimitive.CreateDgnBox(detail);
+            DgnBoxDetail detail = new DgnBoxDetail(origin, top, new DVector3d(1, 0, 0), new DVector3d(0, 1, 0), box.X1 - box.X0, box.Y1 - box.Y0, box.X1 - box.X0, box.Y1 - box.Y0, true);
+            SolidPrimitive primitive = SolidPrimitive.CreateDgnBox(detail);
             return DraftingElementSchema.ToElement(model, primitive, null);
         }
         private static void CopyProperties(Element source, Element target)
@@ -141,7 +142,7 @@ namespace MstMcp.Model
         private struct BoxRange
         {
             public double X0, Y0, Z0, X1, Y1, Z1;
-            public static BoxRange From(Bentley.GeometryNET.DRange3d range)
+            public static BoxRange From(DRange3d range)
             {
                 // Min and max are taken per axis, so a range with swapped corners still gives X0
                 // <= X1.
