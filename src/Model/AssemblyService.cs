@@ -22,9 +22,9 @@ using MstMcp.Logging;
 namespace MstMcp.Model
 {
     /// <summary>
-    /// 조립체 서비스.
-    /// 부품 인스턴스 묶음 + 배치 파라미터를 고정하는 그룹 개념.
-    /// 조립체 레지스트리는 모델 DB가 아닌 애드인 데이터 폴더(JSON)에 영속, 조립체-구성원은 격납 그룹으로 연결.
+    /// Assembly service.
+    /// A group that bundles part instances and fixes their placement parameters.
+    /// The assembly registry persists in the add-in data folder (JSON), not in the model; an assembly is linked to its members through a named group.
     /// </summary>
     public static class AssemblyService
     {
@@ -96,7 +96,7 @@ namespace MstMcp.Model
             string aid = "asm." + Guid.NewGuid().ToString("N").Substring(0, 8);
             string desc = JsonUtil.GetString(p, "description", "");
 
-            // 격납 그룹 = 상위어셈블리
+            // The named group stands for the assembly
             NamedGroup grp = new NamedGroup(aid, desc, new NamedGroupFlags(), model);
             grp.WriteToFile(true);
 
@@ -257,7 +257,7 @@ namespace MstMcp.Model
         {
             EnsureLoaded();
             string aid = JsonUtil.GetString(p, "assemblyId", "");
-            Find(aid); // assembly 존재 검증
+            Find(aid); // checks that the assembly exists
             NamedGroup grp = FindGroup(aid, SessionService.GetActiveModel());
             // The group is deleted before the record is removed, so if FindGroup throws, the
             // record is kept.
@@ -274,7 +274,7 @@ namespace MstMcp.Model
             string aid = JsonUtil.GetString(p, "assemblyId", "");
             Dictionary<string, object> asm = Find(aid);
             AddinLog.Info("assembly.delete start: " + aid);
-            // 1) 그룹 멤버십 비우기 (저장은 시도하지만 실패해도 계속 진행)
+            // 1) Empty the group membership (the write is attempted, and a failure does not stop the delete)
             try
             {
                 NamedGroup grp = FindGroup(aid, SessionService.GetActiveModel());
@@ -284,7 +284,7 @@ namespace MstMcp.Model
             }
             catch (Exception ex) { AddinLog.Warn("assembly.delete clear group: " + ex.Message); }
 
-            // 2) 구성원 부품 요소 삭제 (다중 요소 부품 포함, 실패해도 계속 진행)
+            // 2) Delete the member part elements (multi-element parts included; a failure does not stop the delete)
             List<string> deleted = new List<string>();
             // Deletion goes through every recorded element id. The "deleted" list holds only the
             // ids that DeleteElement reported as removed.
@@ -301,7 +301,7 @@ namespace MstMcp.Model
                 }
             }
 
-            // 3) 레지스트리에서 항상 제거하여 세션 내 목록에서 사라지게 함
+            // 3) Always remove the record, so the assembly leaves the session's list
             s_assemblies.Remove(aid);
             Save();
             Envelope.BumpStateVersion();

@@ -19,13 +19,13 @@ using Session = Bentley.MstnPlatformNET.Session;
 
 namespace MstMcp.Model {
     /// <summary>
-    /// 元素的增删改查。
+    /// Creates, queries, modifies and deletes elements.
     /// </summary>
     public static class ElementService {
 
         #region element.create
 
-        /// <summary>创建线/圆/弧/矩形/多段线/形状/文本 等基础元素；只写入活动 Model 并开启 Undo 组。</summary>
+        /// <summary>Creates a line, circle, arc, rectangle, polyline, shape or text element in the active model only, inside an undo group.</summary>
         public static Dictionary<string, object> Create(Dictionary<string, object> p) {
             // The element is built in memory by the switch, then given its common properties, and
             // only then added to the model inside an undo group, so an invalid argument throws
@@ -180,7 +180,7 @@ namespace MstMcp.Model {
             return v;
         }
 
-        /// <summary>创建文本元素；样式由代码动态新建（高度/宽度单位 mm）。</summary>
+        /// <summary>Creates a text element with a style built in code (height and width in mm).</summary>
         private static Element CreateTextElement(DgnModel model, string text, DPoint3d position, double heightMm) {
             DgnFile file = SessionService.GetActiveFile();
             // A text style is built in code for each call rather than looked up, so the height
@@ -212,7 +212,7 @@ namespace MstMcp.Model {
         #endregion
 
         #region element.query / get
-        /// <summary>按 Id 列表、图元类型、范围包围盒、图层 等多种条件筛选元素，含分页。</summary>
+        /// <summary>Filters elements by id list, element type, bounding box and level, with paging.</summary>
         public static Dictionary<string, object> Query(Dictionary<string, object> p) {
             // All filters are combined with AND and each one is skipped when empty, so a call with
             // no filters matches every element of the active model. The whole model is scanned
@@ -322,7 +322,7 @@ namespace MstMcp.Model {
                 && a.High.Z >= b.Low.Z && a.Low.Z <= b.High.Z;
         }
 
-        /// <summary>按 ID 取单个元素的摘要，可选包含子元素。</summary>
+        /// <summary>Gets one element's summary by id, optionally with its children.</summary>
         public static Dictionary<string, object> Get(Dictionary<string, object> p) {
             // Unlike Query, geometry is included by default here; an unknown id lets
             // ElementUtil.GetElement's exception pass straight out.
@@ -346,7 +346,7 @@ namespace MstMcp.Model {
         #endregion
 
         #region element.modify
-        /// <summary>几何/属性变换：move、copy、rotate、scale、mirror、set_props（不含删除）。</summary>
+        /// <summary>Geometry and property edits: move, copy, rotate, scale, mirror and set_props (not delete).</summary>
         public static Dictionary<string, object> Modify(Dictionary<string, object> p) {
             // The op is lowercased once; ids are required for every op, including set_props.
             string op = JsonUtil.GetString(p, "op", "").ToLowerInvariant();
@@ -435,7 +435,7 @@ namespace MstMcp.Model {
             return Envelope.Ok(data);
         }
 
-        /// <summary>镜像：用 Bentley.Interop.MicroStationDGN 的 Mirror3d（支持斜平面）。</summary>
+        /// <summary>Mirrors through the interop Mirror3d of Bentley.Interop.MicroStationDGN (oblique planes included).</summary>
         private static Dictionary<string, object> MirrorElements(
             Dictionary<string, object> p, List<string> ids, bool copy) {
             // mirrorPlane is preferred; plane is read only when mirrorPlane is empty, and both
@@ -465,7 +465,7 @@ namespace MstMcp.Model {
             } else {
                 axis1 = new DVector3d(0, normal.Z, -normal.Y);
             }
-            // 第三基底：normal × axis1
+            // Third basis vector: normal × axis1
             DVector3d axis2 = new DVector3d(
                 normal.Y * axis1.Z - normal.Z * axis1.Y,
                 normal.Z * axis1.X - normal.X * axis1.Z,
@@ -610,7 +610,7 @@ namespace MstMcp.Model {
         #endregion
 
         #region element.delete
-        /// <summary>批量删除指定 ID 的元素；confirm!==true 直接拒绝执行。</summary>
+        /// <summary>Deletes the elements with the given ids; refused unless confirm is true.</summary>
         public static Dictionary<string, object> Delete(Dictionary<string, object> p) {
             // confirm is checked before everything else, so even a dry run must send confirm=true.
             if (!JsonUtil.GetBool(p, "confirm", false)) {
@@ -671,7 +671,7 @@ namespace MstMcp.Model {
         #endregion
 
         #region element.set_props
-        /// <summary>修改指定元素的属性，不改变几何坐标。</summary>
+        /// <summary>Changes the given elements' properties without changing their geometry.</summary>
         public static Dictionary<string, object> SetProperties(Dictionary<string, object> p) {
             // Unlike Modify with set_props, there is no per-id catch: the first failing id throws
             // out of the loop, and elements already edited stay changed inside the closed undo
